@@ -1,0 +1,10 @@
+namespace Privaro.Channels.Agent.Helpers
+{
+    public class EnvironmentHelper : IEnvironmentHelper
+    {
+        public bool UserInteractive => System.Environment.UserInteractive;
+        public string UserName => System.Environment.UserName;
+        public string UserDomainName => System.Environment.UserDomainName;
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Privaro.Security.Crypt.Helpers
+{
+    public interface IHashHelper
+    {
+        string GetSha256HashFromFilePath(string filePath);
+    }
+}
