@@ -38,7 +38,7 @@ namespace Privaro.Channels.Agent.Core.Helpers
 
         /// <summary>
         /// In an interactive process the environment user is used. Otherwise the name is queried
-        /// through WTS for UserSettings.SessionId. Returns empty string on failure.
+        /// through WTS for the active session id. Returns empty string on failure.
         /// </summary>
         public string GetUserName()
         {
@@ -51,7 +51,7 @@ namespace Privaro.Channels.Agent.Core.Helpers
                 }
                 else
                 {
-                    userName = sessionWin32.GetInformation(UserSettings.SessionId, WTS_INFO_CLASS.WTSUserName);
+                    userName = sessionWin32.GetInformation(GetActiveSessionId(), WTS_INFO_CLASS.WTSUserName);
                 }
             }
             catch (Exception ex)
@@ -77,7 +77,7 @@ namespace Privaro.Channels.Agent.Core.Helpers
                 }
                 else
                 {
-                    domainName = sessionWin32.GetInformation(UserSettings.SessionId, WTS_INFO_CLASS.WTSDomainName);
+                    domainName = sessionWin32.GetInformation(GetActiveSessionId(), WTS_INFO_CLASS.WTSDomainName);
                 }
             }
             catch (Exception ex)

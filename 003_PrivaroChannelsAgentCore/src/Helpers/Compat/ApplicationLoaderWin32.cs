@@ -12,7 +12,7 @@ namespace Privaro.Channels.Agent.Core.Helpers.Compat
     /// Starts a program in another logged-on session using that session's user token. Each step
     /// releases what earlier steps opened before it returns.
     /// </summary>
-    public class ApplicationLoaderWin32 : IApplicationLoaderWin32
+    public class ApplicationLoaderWin32 : IApplicationLoaderWin32, IApplicationLoader
     {
         private readonly ILogger<ApplicationLoaderWin32> logger;
 

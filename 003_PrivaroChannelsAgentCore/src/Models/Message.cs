@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Privaro.Channels.Business.Enums;
 using Newtonsoft.Json;
 
-namespace Privaro.Channels.Agent.Models
+namespace Privaro.Channels.Agent.Core.Models
 {
     public class Message : IMessage
     {

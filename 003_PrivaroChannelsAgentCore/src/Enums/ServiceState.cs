@@ -1,4 +1,4 @@
-namespace Privaro.Channels.Agent.Enums
+namespace Privaro.Channels.Agent.Core.Enums
 {
     // https://learn.microsoft.com/en-us/windows/win32/api/winsvc/ns-winsvc-service_status
     public enum ServiceState

@@ -1,4 +1,4 @@
-namespace Privaro.Channels.Agent.Helpers
+namespace Privaro.Channels.Agent.Core.Helpers
 {
     public class EnvironmentHelper : IEnvironmentHelper
     {
