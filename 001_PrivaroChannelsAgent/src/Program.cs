@@ -27,8 +27,24 @@ internal static class Program
         // Registered before the host is built; the handler does nothing while channelsAgent is
         // still null.
         AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
+        // Ctrl+C ends the process without ProcessExit off Windows: stop the agent the same way.
+        Console.CancelKeyPress += (sender, e) => { e.Cancel = true; OnProcessExit(sender, e); };
 
-        var host = Host.CreateDefaultBuilder(args)
+        var host = CreateHostBuilder(args).Build();
+
+        // Add custom HttpProvider to the runtime
+        var loggerFactory = host.Services.GetRequiredService<ILoggerFactory>();
+        // Added after Build because the provider itself comes from the container.
+        loggerFactory.AddProvider(host.Services.GetRequiredService<HttpLoggingProvider>());
+
+        channelsAgent ??= host.Services.GetRequiredService<ChannelsAgent>();
+
+        await channelsAgent.RunAsync(channelsAgent.Token);
+    }
+
+    internal static IHostBuilder CreateHostBuilder(string[] args)
+    {
+        return Host.CreateDefaultBuilder(args)
             .ConfigureServices((hostingContext, services) =>
             {
                 services.AddDependencies(hostingContext.Configuration);
@@ -49,17 +65,7 @@ internal static class Program
                 LogManager.Configuration.Variables["channelsPath"] = "Channels Agent";
                 config.AddJsonFile(new PathsHelper(new FileSystem(), new UserSettings()).AppSettingsPath(), optional: true, reloadOnChange: true);
             })
-            .UseNLog()
-            .Build();
-
-        // Add custom HttpProvider to the runtime
-        var loggerFactory = host.Services.GetRequiredService<ILoggerFactory>();
-        // Added after Build because the provider itself comes from the container.
-        loggerFactory.AddProvider(host.Services.GetRequiredService<HttpLoggingProvider>());
-
-        channelsAgent ??= host.Services.GetRequiredService<ChannelsAgent>();
-
-        await channelsAgent.RunAsync(channelsAgent.Token);
+            .UseNLog();
     }
 
     private static void OnProcessExit(object? sender, EventArgs e)

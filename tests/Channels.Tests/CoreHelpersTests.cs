@@ -1,3 +1,4 @@
+extern alias standin;
 using System.IO.Abstractions;
 using System.Security.Cryptography;
 using System.Text;
@@ -93,7 +94,7 @@ public class CoreHelpersTests
     public void SecurityHelper_decrypts_a_protected_key_and_refuses_a_bad_one()
     {
         var helper = new SecurityHelper(NullLogger<SecurityHelper>.Instance);
-        var secretKey = Convert.ToBase64String(ProtectedData.Protect(Encoding.ASCII.GetBytes("my-signing-key"), null, DataProtectionScope.LocalMachine));
+        var secretKey = Convert.ToBase64String(standin::System.Security.Cryptography.ProtectedData.Protect(Encoding.ASCII.GetBytes("my-signing-key"), null, standin::System.Security.Cryptography.DataProtectionScope.LocalMachine));
 
         Assert.Equal("my-signing-key", Encoding.ASCII.GetString(helper.DecryptSecretKey(Encoding.ASCII.GetBytes(secretKey))));
         Assert.ThrowsAny<CryptographicException>(() => helper.DecryptSecretKey(Encoding.ASCII.GetBytes(Convert.ToBase64String(new byte[64]))));

@@ -66,12 +66,12 @@ namespace Privaro.Channels.Agent.Helpers
 
         private async Task<HttpResponseMessage?> PostDeliveryAckAsync(IMessage message)
         {
-            return await requestHelper.PostAckAsync(message, ressourceHelper.GetAckAlertsMessagesUrl(AckMessageType.Delivery));
+            return await requestHelper.PostAckAsync(message, ressourceHelper.GetAckAlertsMessagesUrl(AckMessageType.DELIVERY));
         }
 
         private async Task<HttpResponseMessage?> PostReadAckAsync(IMessage message)
         {
-            return await requestHelper.PostAckAsync(message, ressourceHelper.GetAckAlertsMessagesUrl(AckMessageType.Read));
+            return await requestHelper.PostAckAsync(message, ressourceHelper.GetAckAlertsMessagesUrl(AckMessageType.READ));
         }
 
         private async Task OpenAlertAsync(string xmlPath, IMessage message)

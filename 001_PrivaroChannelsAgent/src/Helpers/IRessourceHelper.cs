@@ -21,12 +21,12 @@ namespace Privaro.Channels.Agent.Helpers
         string GetAckCriteriaValuesUrl(string srvConnectionId);
 
         /// <summary>
-        /// The ack type defaults to Delivered, so other acknowledgement stages must be requested
+        /// The ack type defaults to DELIVERY, so other acknowledgement stages must be requested
         /// explicitly.
         /// </summary>
-        string GetAckNotificationsMessagesUrl(AckMessageType ackType = AckMessageType.Delivered);
+        string GetAckNotificationsMessagesUrl(AckMessageType ackType = AckMessageType.DELIVERY);
 
-        string GetAckAlertsMessagesUrl(AckMessageType ackType = AckMessageType.Delivered);
+        string GetAckAlertsMessagesUrl(AckMessageType ackType = AckMessageType.DELIVERY);
 
         string PostAgentLogsUrl();
 

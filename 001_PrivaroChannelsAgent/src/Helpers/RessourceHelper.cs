@@ -38,14 +38,14 @@ namespace Privaro.Channels.Agent.Helpers
         }
 
         /// <summary>
-        /// The ack type is sent as its integer value, for example type=0 when Ack has the value 0.
+        /// The ack type is sent as its integer value, for example type=0 for DELIVERY.
         /// </summary>
-        public string GetAckNotificationsMessagesUrl(AckMessageType ackType = AckMessageType.Ack)
+        public string GetAckNotificationsMessagesUrl(AckMessageType ackType = AckMessageType.DELIVERY)
         {
             return $"{GetResourcesUrl()}notifications-messages/ack?type={(int)ackType}";
         }
 
-        public string GetAckAlertsMessagesUrl(AckMessageType ackType = AckMessageType.Ack)
+        public string GetAckAlertsMessagesUrl(AckMessageType ackType = AckMessageType.DELIVERY)
         {
             return $"{GetResourcesUrl()}alerts-messages/ack?type={(int)ackType}";
         }

@@ -25,24 +25,24 @@ namespace Privaro.Channels.Agent.Operations
             IOperation? operation = null;
             switch (messageType)
             {
-                case (MessageType.CriteriaValues):
+                case (MessageType.CRITERIASCRIPT):
                     // First throws if no operation of that type was registered, so each handled
                     // type must be in the injected collection.
                     operation = operations.OfType<CriteriaScriptOperation>().First();
                     break;
-                case (MessageType.Popup):
+                case (MessageType.ALERT):
                     operation = operations.OfType<AlertOperation>().First();
                     break;
-                case (MessageType.Wallpaper):
+                case (MessageType.WALLPAPER):
                     operation = operations.OfType<WallpaperOperation>().First();
                     break;
-                case (MessageType.LockScreen):
+                case (MessageType.LOCKSCREEN):
                     operation = operations.OfType<LockscreenOperation>().First();
                     break;
-                case (MessageType.Notification):
+                case (MessageType.NOTIFICATION):
                     operation = operations.OfType<NotificationOperation>().First();
                     break;
-                case (MessageType.ConnectionID):
+                case (MessageType.CONNECTIONID):
                     operation = operations.OfType<ConnectionIdOperation>().First();
                     break;
                 default:

@@ -18,7 +18,7 @@ public class RemovableEventSourceReader : EventSource, IRemovableEventSourceRead
     /// </summary>
     public static Logger Logger => LogManager.GetCurrentClassLogger();
 
-    public RemovableEventSourceReader(Configuration? config = null) : base(config)
+    public RemovableEventSourceReader(LaunchDarkly.EventSource.Configuration? config = null) : base(config)
     {
         messageEventHandlers = new List<EventHandler<MessageReceivedEventArgs>>();
         closeEventHandlers = new List<EventHandler<StateChangedEventArgs>>();

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace Privaro.Channels.Agent.Core.Settings
 {
     public class UserSettings : IUserSettings
@@ -13,15 +11,8 @@ namespace Privaro.Channels.Agent.Core.Settings
         public string Version { get; set; }
 
         /// <summary>
-        /// Product and version, for example "ChannelsAgent/1.0.0.0".
+        /// Product and version, for example "ChannelsAgent/2.2.3.0".
         /// </summary>
-        public string UserAgent
-        {
-            get
-            {
-                var name = Assembly.GetEntryAssembly()?.GetName();
-                return $"{name?.Name ?? "ChannelsAgent"}/{Version ?? name?.Version?.ToString() ?? "1.0"}";
-            }
-        }
+        public string UserAgent => $"ChannelsAgent/{Version ?? "0.0"}";
     }
 }

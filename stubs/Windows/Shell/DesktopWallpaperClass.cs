@@ -1,0 +1,75 @@
+// Stand-in for the Windows shell's desktop wallpaper object (the DesktopWallpaper COM class), linked
+// into the agent: two monitors, whose wallpapers and the common position are kept in desktop.json
+// in the stand-in folder. Members that nothing calls throw NotSupportedException.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+namespace Privaro.Channels.Agent.Compat
+{
+    public class DesktopWallpaperClass : IDesktopWallpaper
+    {
+        private static readonly string[] Monitors = { @"\\?\DISPLAY#STANDIN#1", @"\\?\DISPLAY#STANDIN#2" };
+
+        private sealed class DesktopState
+        {
+            public Dictionary<string, string> Wallpapers { get; set; } = new Dictionary<string, string>();
+            public DesktopWallpaperPosition Position { get; set; } = DesktopWallpaperPosition.Fill;
+        }
+
+        private static T Use<T>(bool write, Func<DesktopState, T> action)
+        {
+            return WindowsStandIn.StandInFolder.Locked("desktop.json", () =>
+            {
+                var file = WindowsStandIn.StandInFolder.File("desktop.json");
+                var state = File.Exists(file) ? JsonSerializer.Deserialize<DesktopState>(File.ReadAllText(file)) : new DesktopState();
+                var result = action(state);
+                if (write)
+                {
+                    File.WriteAllText(file, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
+                }
+                return result;
+            });
+        }
+
+        private static void CheckMonitor(string monitorID)
+        {
+            if (Array.IndexOf(Monitors, monitorID) < 0)
+            {
+                throw new ArgumentException("Unknown monitor", nameof(monitorID));
+            }
+        }
+
+        public uint GetMonitorDevicePathCount() => (uint)Monitors.Length;
+
+        public string GetMonitorDevicePathAt(uint monitorIndex) => Monitors[monitorIndex];
+
+        public void SetWallpaper(string monitorID, string wallpaper)
+        {
+            CheckMonitor(monitorID);
+            Use(true, state => state.Wallpapers[monitorID] = wallpaper);
+        }
+
+        public string GetWallpaper(string monitorID)
+        {
+            CheckMonitor(monitorID);
+            return Use(false, state => state.Wallpapers.TryGetValue(monitorID, out var path) ? path : string.Empty);
+        }
+
+        public void SetPosition(DesktopWallpaperPosition position) => Use(true, state => state.Position = position);
+
+        public DesktopWallpaperPosition GetPosition() => Use(false, state => state.Position);
+
+        public Rect GetMonitorRECT(string monitorID) => throw new NotSupportedException();
+        public void SetBackgroundColor(uint color) => throw new NotSupportedException();
+        public uint GetBackgroundColor() => throw new NotSupportedException();
+        public void SetSlideshow(IntPtr items) => throw new NotSupportedException();
+        public IntPtr GetSlideshow() => throw new NotSupportedException();
+        public void SetSlideshowOptions(DesktopSlideshowDirection options, uint slideshowTick) => throw new NotSupportedException();
+        public uint GetSlideshowOptions(out DesktopSlideshowDirection options, out uint slideshowTick) => throw new NotSupportedException();
+        public void AdvanceSlideshow(string monitorID, DesktopSlideshowDirection direction) => throw new NotSupportedException();
+        public DesktopSlideshowDirection GetStatus() => throw new NotSupportedException();
+        public bool Enable() => throw new NotSupportedException();
+    }
+}
