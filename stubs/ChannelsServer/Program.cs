@@ -5,7 +5,8 @@
 //                            request is recorded in requests.log as below
 //   GET  /sse/health/ready   200, application/json
 //   POST /standin/send       pushes its body to every open stream
-//   other GET                the file at that path under the content folder, else 404
+//   other GET                the file at that path under the content folder (a folder answers
+//                            with its file named index), else 404
 //   other POST               200; method, path and query, Authorization and body appended as one
 //                            JSON line to requests.log in the content folder
 using System.Collections.Concurrent;
@@ -94,13 +95,17 @@ app.MapPost("/standin/send", async (HttpContext context) =>
     return Results.Text($"sent to {streams.Count} stream(s)\n");
 });
 
-app.MapFallback(async (HttpContext context) =>
+app.MapFallback("{**path}", async (HttpContext context) =>
 {
     var request = context.Request;
     if (HttpMethods.IsGet(request.Method))
     {
         var relative = Uri.UnescapeDataString(request.Path.Value ?? "/").TrimEnd('/').TrimStart('/');
         var file = Path.GetFullPath(Path.Combine(contentFolder, relative));
+        if (Directory.Exists(file))
+        {
+            file = Path.Combine(file, "index");
+        }
         if (file.StartsWith(contentFolder) && File.Exists(file))
         {
             await context.Response.SendFileAsync(file);
