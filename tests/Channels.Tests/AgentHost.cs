@@ -5,12 +5,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Privaro.Channels.Agent;
 using Privaro.Channels.Agent.Middleware;
+using Privaro.Channels.Agent.Network;
 
 namespace Channels.Tests;
 
@@ -53,7 +55,26 @@ internal sealed class AgentHost : IDisposable
     public void Dispose()
     {
         Agent.Stop();
+        // NetworkChange's events are process-wide: a disposed agent must stop listening.
+        var networkEvents = Get<INetworkEvents>();
+        var handler = Get<INetworkChangeHandler>();
+        networkEvents.NetworkAddressChanged -= handler.NetworkAddressChanged;
+        networkEvents.NetworkAvailabilityChanged -= handler.NetworkAvailabilityChanged;
         Host.Dispose();
+    }
+
+    /// <summary>
+    /// Runs the agent and waits until it has taken the connection id of a new stream.
+    /// </summary>
+    public Task Start()
+    {
+        var previous = Privaro.Channels.Agent.SSE.ConnectionInfo.ConnectionId;
+        var run = Agent.RunAsync(Agent.Token);
+        if (!WaitUntil(() => Privaro.Channels.Agent.SSE.ConnectionInfo.ConnectionId != previous || run.IsCompleted))
+        {
+            throw new TimeoutException("The agent did not connect");
+        }
+        return run;
     }
 
     public static bool WaitUntil(Func<bool> condition, int milliseconds = 15000)
@@ -114,12 +135,7 @@ internal sealed class StandInServer : IDisposable
     {
         Url = $"http://127.0.0.1:{AgentHost.FreePort()}";
         var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent.Name;
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Channels.sln")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd('/'));
-        }
-        var dll = Path.Combine(root, "stubs", "ChannelsServer", "bin", configuration, "net10.0", "ChannelsServer.dll");
+        var dll = Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "ChannelsServer", "bin", configuration, "net10.0", "ChannelsServer.dll");
         process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url} --content \"{Content}\"")
         {
             RedirectStandardOutput = true,
@@ -139,6 +155,20 @@ internal sealed class StandInServer : IDisposable
             throw new InvalidOperationException("The stand-in server did not start");
         }
     }
+
+    /// <summary>
+    /// Writes a file into the server's content folder and gives its URL path.
+    /// </summary>
+    public string Publish(string path, byte[] content)
+    {
+        var file = Path.Combine(Content, path.TrimStart('/'));
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllBytes(file, content);
+        return path;
+    }
+
+    public IEnumerable<JsonElement> Recorded(string pathPart) =>
+        Requests.Select(r => JsonDocument.Parse(r).RootElement).Where(r => r.GetProperty("Path").GetString().Contains(pathPart));
 
     public string[] Requests => File.Exists(Path.Combine(Content, "requests.log")) ? File.ReadAllLines(Path.Combine(Content, "requests.log")) : Array.Empty<string>();
 
