@@ -136,14 +136,14 @@ public class ChannelsAgentService : BackgroundService, IChannelsAgentService
     logger.LogDebug("* Watchdog is running *");
     logger.LogDebug("***********************");
     var idOpenSessions = activesSessions.Select(activeSession => activeSession.Id);
-    // Sessions are handled one after another. StartAgent's task is discarded without being
-    // awaited, so a slow or failed start does not stop the other sessions from being checked.
+    // Sessions are handled one after another. StartAgent returns once the launch call is made and
+    // only logs a failure, so a failed start does not stop the other sessions from being checked.
     foreach (var sessionId in idOpenSessions)
     {
       if (!processes.ChannelsProcessExistInSession(sessionId))
       {
         logger.LogTrace("Channels agent not found in session {Id}", sessionId);
-        _ = agentLauncher.StartAgent(sessionId);
+        agentLauncher.StartAgent(sessionId);
       }
       else
       {

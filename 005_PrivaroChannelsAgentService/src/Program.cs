@@ -1,8 +1,10 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
+using NLog.Extensions.Hosting;
 using System.IO.Abstractions;
 using Privaro.Channels.Agent.Core.Extensions;
 using Privaro.Channels.AgentService;

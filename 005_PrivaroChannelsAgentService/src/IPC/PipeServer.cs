@@ -63,11 +63,11 @@ namespace Privaro.Channels.AgentService.IPC
                 // the same session name fails until the first one is closed.
                 var pipeStream = NamedPipeServerStreamAcl.Create(Ipc.PIPEPREFIX + sessionId.ToString(), PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
 
+                // The pipe is registered before a client connects, so ClosePipe also closes a pipe
+                // whose agent never connected; SendStopMessage writes only to a connected one.
+                pipes.Add(sessionId, pipeStream);
                 logger.LogDebug("Waiting for client connection (session {sessionId})", sessionId);
                 await pipeStream.WaitForConnectionAsync();
-                // A pipe is registered only after a client connects. Until then, SendStopMessage
-                // and ClosePipe do not find it.
-                pipes.Add(sessionId, pipeStream);
 
                 logger.LogDebug("Pipe for session {sessionId} was registered", sessionId);
 
@@ -80,7 +80,7 @@ namespace Privaro.Channels.AgentService.IPC
 
         public void SendStopMessage(int sessionId)
         {
-            if (pipes.TryGetValue(sessionId, out var pipe))
+            if (pipes.TryGetValue(sessionId, out var pipe) && pipe.IsConnected)
             {
                 // Disposing the writer also disposes the pipe, but the pipe stays in the
                 // dictionary until ClosePipe removes it.
