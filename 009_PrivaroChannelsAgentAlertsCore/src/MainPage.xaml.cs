@@ -132,8 +132,8 @@ namespace Privaro.Channels.Agent.Alerts.Core
 
         /// <summary>
         /// Consecutive spans share one Label until a span asks for a new line, ends with a newline,
-        /// or is the last item. A link is added at once as its own child and forces a fresh Label
-        /// for the next text.
+        /// or is the last item. A link ends the Label before it, is added at once as its own child
+        /// and forces a fresh Label for the next text.
         /// </summary>
         void GenerateText(List<AlertMessageText> texts)
         {
@@ -153,6 +153,12 @@ namespace Privaro.Channels.Agent.Alerts.Core
                 }
                 if (!string.IsNullOrEmpty(text.Style?.Link?.Trim()))
                 {
+                    // Text already in this paragraph is shown before its link.
+                    if (paragraph.Spans.Count > 0)
+                    {
+                        label.FormattedText = paragraph;
+                        ContentLayout.Children.Add(label);
+                    }
                     link = GetHyperlink(text);
                     ContentLayout.Children.Add(link);
                     newParagraph = true;
