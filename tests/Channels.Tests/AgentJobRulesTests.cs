@@ -183,7 +183,7 @@ public class AgentJobRulesTests(StandInServerFixture fixture)
         var restorator = agent.Get<IUserProfileRestorator>();
         var paths = agent.Get<IPathsHelper>();
         var desktop = (IDesktopWallpaper)new DesktopWallpaperClass();
-        File.Delete(paths.WallpaperBackupFilePath());
+        TestEnvironment.DeleteFile(paths.WallpaperBackupFilePath());
         desktop.SetWallpaper(desktop.GetMonitorDevicePathAt(0), "/current.png");
 
         Assert.False(restorator.HasWallpaperBackup());
@@ -197,7 +197,7 @@ public class AgentJobRulesTests(StandInServerFixture fixture)
         Assert.Equal("/current.png", desktop.GetWallpaper(desktop.GetMonitorDevicePathAt(0)));
         Assert.False(restorator.HasWallpaperBackup());
 
-        File.Delete(paths.LockscreenBackupFilePath());
+        TestEnvironment.DeleteFile(paths.LockscreenBackupFilePath());
         Assert.False(restorator.HasLockscreenBackup());
         await restorator.RestoreLockscreenConfigAsync();
         Assert.True(agent.Logs.Contains("No Lockscreen profile could be read from backup file"));

@@ -113,7 +113,7 @@ public class AgentJobsTests(StandInServerFixture fixture)
         using var agent = new AgentHost(server.Url);
         var run = agent.Start();
         var paths = agent.Get<IPathsHelper>();
-        File.Delete(paths.WallpaperBackupFilePath());
+        TestEnvironment.DeleteFile(paths.WallpaperBackupFilePath());
         var desktop = (IDesktopWallpaper)new DesktopWallpaperClass();
         desktop.SetWallpaper(desktop.GetMonitorDevicePathAt(0), "/previous/wallpaper.png");
         var id = NewId();
@@ -147,8 +147,8 @@ public class AgentJobsTests(StandInServerFixture fixture)
         using var agent = new AgentHost(server.Url);
         var run = agent.Start();
         var paths = agent.Get<IPathsHelper>();
-        File.Delete(paths.LockscreenBackupFilePath());
-        File.Delete(paths.LockscreenBackupImagePath());
+        TestEnvironment.DeleteFile(paths.LockscreenBackupFilePath());
+        TestEnvironment.DeleteFile(paths.LockscreenBackupImagePath());
         var id = NewId();
         server.Publish($"/resources/lockscreens/l{id}.png", Png(40, 60, Color.Green));
 
@@ -179,7 +179,7 @@ public class AgentJobsTests(StandInServerFixture fixture)
         using var agent = new AgentHost(server.Url);
         var run = agent.Start();
         var cache = Path.Combine(agent.Get<IPathsHelper>().CacheFolderPath(), "CriteriaValues.json");
-        File.Delete(cache);
+        TestEnvironment.DeleteFile(cache);
         var id = NewId();
         server.Publish($"/resources/criteria{id}/index", Encoding.UTF8.GetBytes($"[{id}, {id + 1}]"));
         server.Publish($"/resources/criteria{id}/{id}", Encoding.UTF8.GetBytes("\"blue\""));

@@ -112,7 +112,7 @@ public class ServiceTests
         async Task<bool> Pass(string appsettings)
         {
             using var host = Build(Program.CreateServiceHostBuilder(Array.Empty<string>()));
-            File.Delete(Path.Combine(folder, "appsettings.json"));
+            TestEnvironment.DeleteFile(Path.Combine(folder, "appsettings.json"));
             if (appsettings != null)
             {
                 File.WriteAllText(Path.Combine(folder, "appsettings.json"), appsettings);

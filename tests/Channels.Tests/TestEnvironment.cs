@@ -29,5 +29,16 @@ internal static class TestEnvironment
         return root;
     }
 
+    /// <summary>
+    /// Removes a file left by an earlier run; its folder may not exist yet on a new machine.
+    /// </summary>
+    public static void DeleteFile(string path)
+    {
+        if (File.Exists(path))
+        {
+            File.Delete(path);
+        }
+    }
+
     public static string NewFolder() => Directory.CreateTempSubdirectory("channels-tests").FullName;
 }
