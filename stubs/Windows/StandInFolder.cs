@@ -3,6 +3,7 @@
 // windows-standin in the temp folder).
 using System;
 using System.IO;
+using System.Text.Json;
 using System.Threading;
 
 namespace WindowsStandIn
@@ -49,6 +50,25 @@ namespace WindowsStandIn
                     return action();
                 }
             }
+        }
+    
+        /// <summary>
+        /// Runs the action on the state kept as JSON in the named file (a new state when there is
+        /// none yet) under the file's lock, and writes the state back when asked.
+        /// </summary>
+        public static T UseJson<TState, T>(string name, bool write, Func<TState, T> action) where TState : new()
+        {
+            return Locked(name, () =>
+            {
+                var file = File(name);
+                var state = System.IO.File.Exists(file) ? JsonSerializer.Deserialize<TState>(System.IO.File.ReadAllText(file)) : new TState();
+                var result = action(state);
+                if (write)
+                {
+                    System.IO.File.WriteAllText(file, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
+                }
+                return result;
+            });
         }
     }
 }

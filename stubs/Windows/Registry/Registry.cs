@@ -5,7 +5,6 @@
 // missing value throws, a DWord set from a numeric string is stored as a number.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.Json;
 
 namespace Microsoft.Win32
@@ -15,31 +14,20 @@ namespace Microsoft.Win32
         private const string FileName = "registry.json";
 
         /// <summary>
-        /// Keys by full name (hive\path), each a map of value name to {Kind, Value}.
+        /// Keys by full name (hive\path), each a map of value name to {Kind, Value}; both
+        /// case-insensitive, as the deserializer fills them through these constructors.
         /// </summary>
-        internal static T Use<T>(bool write, Func<Dictionary<string, Dictionary<string, JsonElement>>, T> action)
+        internal sealed class Keys : Dictionary<string, Values>
         {
-            return WindowsStandIn.StandInFolder.Locked(FileName, () =>
-            {
-                var file = WindowsStandIn.StandInFolder.File(FileName);
-                var keys = new Dictionary<string, Dictionary<string, JsonElement>>(StringComparer.OrdinalIgnoreCase);
-                if (File.Exists(file))
-                {
-                    var stored = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, JsonElement>>>(File.ReadAllText(file));
-                    foreach (var key in stored)
-                    {
-                        keys[key.Key] = new Dictionary<string, JsonElement>(key.Value, StringComparer.OrdinalIgnoreCase);
-                    }
-                }
-
-                var result = action(keys);
-                if (write)
-                {
-                    File.WriteAllText(file, JsonSerializer.Serialize(keys, new JsonSerializerOptions { WriteIndented = true }));
-                }
-                return result;
-            });
+            public Keys() : base(StringComparer.OrdinalIgnoreCase) { }
         }
+
+        internal sealed class Values : Dictionary<string, JsonElement>
+        {
+            public Values() : base(StringComparer.OrdinalIgnoreCase) { }
+        }
+
+        internal static T Use<T>(bool write, Func<Keys, T> action) => WindowsStandIn.StandInFolder.UseJson(FileName, write, action);
 
         internal static string Normalize(string keyName)
         {
@@ -97,7 +85,7 @@ namespace Microsoft.Win32
         public RegistryKey CreateSubKey(string subkey, bool writable)
         {
             var child = Child(subkey);
-            Registry.Use(true, keys => keys.TryAdd(child, new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase)));
+            Registry.Use(true, keys => keys.TryAdd(child, new Registry.Values()));
             return new RegistryKey(child, writable);
         }
 
@@ -121,7 +109,7 @@ namespace Microsoft.Win32
             {
                 if (!keys.TryGetValue(this.name, out var values))
                 {
-                    keys[this.name] = values = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
+                    keys[this.name] = values = new Registry.Values();
                 }
                 values[name ?? string.Empty] = element;
                 return true;

@@ -3,8 +3,6 @@
 // in the stand-in folder. Members that nothing calls throw NotSupportedException.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Text.Json;
 
 namespace Privaro.Channels.Agent.Compat
 {
@@ -18,20 +16,7 @@ namespace Privaro.Channels.Agent.Compat
             public DesktopWallpaperPosition Position { get; set; } = DesktopWallpaperPosition.Fill;
         }
 
-        private static T Use<T>(bool write, Func<DesktopState, T> action)
-        {
-            return WindowsStandIn.StandInFolder.Locked("desktop.json", () =>
-            {
-                var file = WindowsStandIn.StandInFolder.File("desktop.json");
-                var state = File.Exists(file) ? JsonSerializer.Deserialize<DesktopState>(File.ReadAllText(file)) : new DesktopState();
-                var result = action(state);
-                if (write)
-                {
-                    File.WriteAllText(file, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
-                }
-                return result;
-            });
-        }
+        private static T Use<T>(bool write, Func<DesktopState, T> action) => WindowsStandIn.StandInFolder.UseJson("desktop.json", write, action);
 
         private static void CheckMonitor(string monitorID)
         {
