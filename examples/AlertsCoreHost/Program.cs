@@ -3,7 +3,7 @@
 // prints the page, drives the countdown once a second and prints the page again when it changes.
 // It ends when the page closes, or when the countdown is over and closing is not allowed.
 // Usage: AlertsCoreHost <alert.xml> [--can-close]; while it runs, "close" clicks the close button
-// and "link <n>" taps the n-th link.
+// when it is shown and "link <n>" taps the n-th link.
 using Privaro.Channels.Agent.Alerts.Core;
 using Privaro.Channels.Agent.Alerts.Core.Controls;
 using Privaro.Channels.Agent.Alerts.Core.Models;
@@ -49,7 +49,15 @@ while (!closed.IsSet)
     {
         if (command == "close")
         {
-            ((IButtonController)page.FindByName<Button>("CloseButton")).SendClicked();
+            var closeButton = page.FindByName<Button>("CloseButton");
+            if (closeButton.IsVisible)
+            {
+                ((IButtonController)closeButton).SendClicked();
+            }
+            else
+            {
+                Console.WriteLine("The close button is not shown.");
+            }
         }
         else if (command.StartsWith("link ") && int.TryParse(command.Substring(5), out var index))
         {

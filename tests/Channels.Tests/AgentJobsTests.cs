@@ -57,7 +57,9 @@ public class AgentJobsTests(StandInServerFixture fixture)
         var action = toast.Descendants("action").Single();
         Assert.Equal("See more", action.Attribute("content").Value);
         Assert.Equal(toast.Attribute("launch").Value, action.Attribute("arguments").Value);
-        Assert.Contains(server.Recorded("/notifications-messages/ack?type=0"), r => r.GetProperty("Body").GetString().Contains($"\"Id\":{id}"));
+        // The delivery ack and the toast launch carry the connection id the server sent.
+        var connectionId = ConnectionInfo.ConnectionId.ToString();
+        Assert.True(toast.Attribute("launch").Value.Contains($";connectionId={connectionId};") && server.Recorded("/notifications-messages/ack?type=0").Any(r => r.GetProperty("Body").GetString().Contains($"\"Id\":{id}") && r.GetProperty("Body").GetString().Contains(connectionId)));
         agent.Agent.Stop();
         await run;
     }

@@ -15,12 +15,14 @@ namespace Privaro.Channels.Agent.Core.Helpers
         }
 
         /// <summary>
-        /// connectionId is not applied to the result here, unlike the static variant in the
-        /// Deprecated namespace. A null or empty message yields null.
+        /// connectionId is stamped onto the result, as the static variant in the Deprecated
+        /// namespace does. A null or empty message yields null.
         /// </summary>
         public IMessage Deserialize(string message, Guid connectionId)
         {
             var jsonMessage = JsonConvert.DeserializeObject<Message>(message);
+            if (jsonMessage != null)
+                jsonMessage.ConnectionId = connectionId;
 
             return jsonMessage;
         }

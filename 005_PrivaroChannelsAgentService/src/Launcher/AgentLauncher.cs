@@ -67,8 +67,8 @@ namespace Privaro.Channels.AgentService.Launcher
             if (!agent)
             {
                 this.logger.LogError("Error, service did not succeed to launch agent in session {Id}", sessionId);
-                // A failed launch still leaves the pipe listening, so it is closed here. If no
-                // client has connected yet, the pipe is not registered and nothing is closed.
+                // A failed launch still leaves the pipe listening, so it is closed here. The pipe
+                // is registered before any client connects, so it is closed even then.
                 this.pipeServer.ClosePipe(sessionId);
             }
 
