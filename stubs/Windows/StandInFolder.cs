@@ -27,6 +27,16 @@ namespace WindowsStandIn
         public static string File(string name) => System.IO.Path.Combine(Path, name);
 
         /// <summary>
+        /// The named folder inside the stand-in folder, created when missing.
+        /// </summary>
+        public static string Folder(string name)
+        {
+            var folder = File(name);
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
         /// Runs the action while holding an exclusive lock on name.lock, so that processes sharing
         /// the folder do not interleave a read and a write of the same file.
         /// </summary>

@@ -51,15 +51,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         private static OnActivated onActivated;
         private static Timer watcher;
 
-        internal static string ToastsFolder
-        {
-            get
-            {
-                var folder = WindowsStandIn.StandInFolder.File("Toasts");
-                Directory.CreateDirectory(folder);
-                return folder;
-            }
-        }
+        internal static string ToastsFolder => WindowsStandIn.StandInFolder.Folder("Toasts");
 
         public static ToastNotifierCompat CreateToastNotifier() => new ToastNotifierCompat();
 

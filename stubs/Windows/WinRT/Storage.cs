@@ -102,15 +102,7 @@ namespace Windows.System.UserProfile
 {
     public static class LockScreen
     {
-        private static string Folder
-        {
-            get
-            {
-                var folder = WindowsStandIn.StandInFolder.File("LockScreen");
-                Directory.CreateDirectory(folder);
-                return folder;
-            }
-        }
+        private static string Folder => WindowsStandIn.StandInFolder.Folder("LockScreen");
 
         /// <summary>
         /// The current lock screen image; a stream that cannot be read when none is set.
