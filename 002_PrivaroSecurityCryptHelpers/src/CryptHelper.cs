@@ -30,7 +30,7 @@ namespace Privaro.Security.Crypt.Helpers
         public static byte[] AesEncryptStringToBytes(string textToEncrypt, AesCryptoServiceProvider aesAlg)
         {
             // Create a encryptor to perform the stream transform.
-            ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
+            using ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
 
             // Create the streams used for encryption.
             byte[] encrypted;
@@ -59,7 +59,7 @@ namespace Privaro.Security.Crypt.Helpers
             string plaintext = null;
 
             // Create a decrytor to perform the stream transform.
-            ICryptoTransform decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
+            using ICryptoTransform decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
 
             // Create the streams used for decryption.
             using (MemoryStream msDecrypt = new MemoryStream(cipherText))
@@ -138,10 +138,13 @@ namespace Privaro.Security.Crypt.Helpers
         public string DecryptStringWithVault(string encryptedBase64, int companyId, string usageName, string vaultPath)
         {
 
-            //We fetch disposable Aes provider from file and extract initialization-vector and key from it
-            var aesProvider = GetVaultAesProvider(companyId, usageName, vaultPath);
+            //We fetch disposable Aes provider from file and extract key from it
+            using var aesProvider = GetVaultAesProvider(companyId, usageName, vaultPath);
 
-            string decryptedString = DecryptStringFromBase64(encryptedBase64, aesProvider);
+            // The initialization-vector of this data stands before it
+            var bytesArray = Convert.FromBase64String(encryptedBase64);
+            aesProvider.IV = bytesArray.Take(16).ToArray();
+            string decryptedString = AesDecryptStringFromBytes(bytesArray.Skip(16).ToArray(), aesProvider);
 
             //Finally we return decrypted string
             return decryptedString;
@@ -157,10 +160,12 @@ namespace Privaro.Security.Crypt.Helpers
         /// <returns>Base 64 string of encrypted information</returns>
         public string EncryptStringWithVault(string textToEncrypt, int companyId, string usageName, string vaultPath)
         {
-            //We fetch disposable Aes provider from file and extract initialization-vector and key from it
-            var aesProvider = GetVaultAesProvider(companyId, usageName, vaultPath);
+            //We fetch disposable Aes provider from file and extract key from it, with a new initialization-vector for each encryption
+            using var aesProvider = GetVaultAesProvider(companyId, usageName, vaultPath);
+            aesProvider.GenerateIV();
 
-            string encryptedString = EncryptStringTobase64(textToEncrypt, aesProvider);
+            // The initialization-vector stands before the encrypted data
+            string encryptedString = Convert.ToBase64String(aesProvider.IV.Concat(AesEncryptStringToBytes(textToEncrypt, aesProvider)).ToArray());
 
             //Finally we return encrypted string
             return encryptedString;

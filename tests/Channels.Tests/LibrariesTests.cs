@@ -41,6 +41,9 @@ public class LibrariesTests
         var encrypted = crypt.EncryptStringWithVault("Hello vault", 1, "FTP", vault);
 
         Assert.True(File.Exists(Path.Combine(vault, "1_FTP")));
+        var again = crypt.EncryptStringWithVault("Hello vault", 1, "FTP", vault);
+        Assert.NotEqual(encrypted, again);
+        Assert.Equal("Hello vault", crypt.DecryptStringWithVault(again, 1, "FTP", vault));
         Assert.Equal("Hello vault", new CryptHelper().DecryptStringWithVault(encrypted, 1, "FTP", vault));
         var otherKey = Record.Exception(() => Assert.NotEqual("Hello vault", crypt.DecryptStringWithVault(encrypted, 2, "FTP", vault)));
         Assert.True(otherKey == null || otherKey is System.Security.Cryptography.CryptographicException);
