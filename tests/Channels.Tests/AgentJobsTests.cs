@@ -91,6 +91,9 @@ public class AgentJobsTests(StandInServerFixture fixture)
         Directory.CreateDirectory(Path.GetDirectoryName(alertExe));
         File.WriteAllText(alertExe, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > \"{install}/args\"\n");
         File.SetUnixFileMode(alertExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // With the agent's key missing, the alert program is looked up relative to the working folder.
+        File.WriteAllText(Path.Combine(TestEnvironment.StandInFolder, "registry.json"), "{}");
+        Assert.Equal(Path.Combine("Alert", "ChannelsAgentAlert.exe"), new PathsHelper(new System.IO.Abstractions.FileSystem(), new Privaro.Channels.Agent.Core.Settings.UserSettings()).GetAgentAlertPath());
         File.WriteAllText(Path.Combine(TestEnvironment.StandInFolder, "registry.json"),
             JsonSerializer.Serialize(new Dictionary<string, object> { [@"HKEY_LOCAL_MACHINE\Software\Privaro\Channels Agent"] = new { InstallPath = new { Kind = "String", Value = install } } }));
         using var agent = new AgentHost(server.Url);

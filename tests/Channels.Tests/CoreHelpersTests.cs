@@ -118,6 +118,8 @@ public class CoreHelpersTests
         Assert.Equal("alice@corp.example", cache.Get("corp", "ALICE"));
         Assert.Null(cache.Get("corp", "bob"));
         Assert.DoesNotContain("alice", Encoding.ASCII.GetString(File.ReadAllBytes(cache.File)));
+        Assert.True(cache.Set("corp", "José", "josé@corp.example"));
+        Assert.Equal("josé@corp.example", cache.Get("corp", "josé"));
 
         var expired = new[] { new UserUpnData { Identifier = @"corp\alice", UPN = "alice@corp.example", FirstUsed = DateTime.UtcNow.AddDays(-9) } };
         File.WriteAllBytes(cache.File, cache.CypherCacheContent(JsonConvert.SerializeObject(expired)));

@@ -186,9 +186,9 @@ namespace Privaro.Channels.Agent.Core.Helpers
         public string GetAgentAlertPath()
         {
             // The registry call returns null if the key is missing and string.Empty if only the
-            // value is missing. Combine with an empty install path gives the relative path
-            // "Alert\ChannelsAgentAlert.exe".
-            var installPath = (string)Registry.GetValue(CHANNELS_AGENT_KEY, "InstallPath", string.Empty);
+            // value is missing; both give an empty install path, and Combine then gives the
+            // relative path "Alert\ChannelsAgentAlert.exe".
+            var installPath = (string)Registry.GetValue(CHANNELS_AGENT_KEY, "InstallPath", string.Empty) ?? string.Empty;
             var alertPath = fileSystem.Path.Combine(installPath, "Alert", "ChannelsAgentAlert.exe");
 
             return alertPath;

@@ -35,9 +35,16 @@ namespace Privaro.Channels.Agent.Core.Helpers
 
         public IChannelsProcess GetById(int processId)
         {
-            // GetProcessById throws ArgumentException for an unknown id rather than returning
-            // null.
-            var process = Process.GetProcessById(processId);
+            // GetProcessById throws ArgumentException for an unknown or exited id; that gives null.
+            Process process;
+            try
+            {
+                process = Process.GetProcessById(processId);
+            }
+            catch (System.ArgumentException)
+            {
+                return null;
+            }
             if (process == null)
             {
                 return null;

@@ -120,9 +120,8 @@ namespace Privaro.Channels.Agent.Core.Helpers
             try
             {
                 var uncipheredContent = ProtectedData.Unprotect(cacheContent, null, DataProtectionScope.LocalMachine);
-                // Content is decoded as ASCII, so non-ASCII characters written by
-                // CypherCacheContent were already replaced with '?'.
-                return Encoding.ASCII.GetString(uncipheredContent, 0, uncipheredContent.Length);
+                // Content is decoded as UTF-8, as CypherCacheContent encodes it.
+                return Encoding.UTF8.GetString(uncipheredContent, 0, uncipheredContent.Length);
             }
             catch (Exception ex)
             {
@@ -139,7 +138,7 @@ namespace Privaro.Channels.Agent.Core.Helpers
                 Logger.Error("Cache content is null or empty, so it can't be cyphered");
                 throw new ArgumentNullException("content", "UPN cache content can't be null");
             }
-            return ProtectedData.Protect(Encoding.ASCII.GetBytes(content), null, DataProtectionScope.LocalMachine);
+            return ProtectedData.Protect(Encoding.UTF8.GetBytes(content), null, DataProtectionScope.LocalMachine);
         }
 
         /// <summary>
@@ -187,19 +186,19 @@ namespace Privaro.Channels.Agent.Core.Helpers
         }
 
         /// <summary>
-        /// Loads the list before calling Get. If Get prunes an expired entry, that pruned entry is
-        /// still in userUpnList and is saved back alongside the new one.
+        /// Loads the list after calling Get, so an expired entry that Get prunes is not saved back
+        /// alongside the new one.
         /// </summary>
         public virtual bool Set(string domainName, string userName, string userPrincipalName)
         {
             Logger.Info("Saving UPN in cache domainName: {domainName}, userName: {userName}", domainName, userName);
 
-            List<UserUpnData> userUpnList = Load();
             string userIdentifier = GetKey(domainName, userName);
 
             // An existing unexpired entry is never refreshed, even if the UPN differs.
             if (Get(domainName, userName) == null)
             {
+                List<UserUpnData> userUpnList = Load();
                 UserUpnData userUpnData = new UserUpnData
                 {
                     Identifier = userIdentifier,
