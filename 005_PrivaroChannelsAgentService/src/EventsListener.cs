@@ -72,9 +72,12 @@ public class EventsListener : WindowsServiceLifetime
     }
     else if (IsDisconnecting(reason))
     {
-      // Removed without taking the lock that the unlock path uses. The next unlock of this session
-      // will then be handled again.
-      processedSessions.Remove(id);
+      // Removed under the lock that the unlock path uses. The next unlock of this session will
+      // then be handled again.
+      lock (processedSessions)
+      {
+        processedSessions.Remove(id);
+      }
       if (processes.GetProcessId(id) != null)
       {
         // The returned task is not awaited, so this event handler returns before the agent has

@@ -153,12 +153,11 @@ public class ServiceTests
     [Fact]
     public void S4_restore_sets_backed_up_values_deletes_null_ones_and_removes_the_backup()
     {
+        // LockScreenImageStatus is absent and set back; DesktopImageStatus is already deleted.
         Assert.True(Restore("LockScreenImagePath=/backup/lock.jpg\nLockScreenImageStatus=1\nDesktopImagePath=NULL\nDesktopImageStatus=NULL", new
         {
             LockScreenImagePath = new { Kind = "String", Value = "/pushed/lock.jpg" },
-            LockScreenImageStatus = new { Kind = "DWord", Value = 0 },
-            DesktopImagePath = new { Kind = "String", Value = "/pushed/desk.jpg" },
-            DesktopImageStatus = new { Kind = "DWord", Value = 1 }
+            DesktopImagePath = new { Kind = "String", Value = "/pushed/desk.jpg" }
         }));
 
         var values = Registry();
@@ -172,7 +171,7 @@ public class ServiceTests
     [Fact]
     public void S4_a_failed_restore_keeps_the_backup()
     {
-        Assert.False(Restore("DesktopImagePath=NULL", new { LockScreenImagePath = new { Kind = "String", Value = "/pushed/lock.jpg" } }));
+        Assert.False(Restore("LockScreenImageStatus=unknown", new { LockScreenImagePath = new { Kind = "String", Value = "/pushed/lock.jpg" } }));
 
         Assert.True(File.Exists(Path.Combine(folder, "GlobalConfigBackup.ini")));
         Assert.Equal("/pushed/lock.jpg", Registry().GetProperty("LockScreenImagePath").GetProperty("Value").GetString());

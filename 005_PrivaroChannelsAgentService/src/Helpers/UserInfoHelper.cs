@@ -42,7 +42,7 @@ namespace Privaro.Channels.AgentService.Helpers
             try
             {
                 Logger.Info(" - Executing UPN fetch");
-                var success = Win32Api.GetUserNameEx(3, sb, ref size);
+                var success = Win32Api.GetUserNameEx(8, sb, ref size);
                 if (success != 0)
                 {
                     return sb.ToString().Trim();

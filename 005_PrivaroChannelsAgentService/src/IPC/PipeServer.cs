@@ -29,10 +29,10 @@ namespace Privaro.Channels.AgentService.IPC
     {
         private readonly ILogger<PipeServer> logger;
         /// <summary>
-        /// Filled in by background tasks and read by callers without locking. A second pipe for the
+        /// Filled in by background tasks and read by callers, hence concurrent. A second pipe for the
         /// same session throws in Add, which is caught and logged below.
         /// </summary>
-        private readonly IDictionary<int, PipeStream> pipes = new Dictionary<int, PipeStream>();
+        private readonly IDictionary<int, PipeStream> pipes = new System.Collections.Concurrent.ConcurrentDictionary<int, PipeStream>();
 
         public PipeServer(ILogger<PipeServer> logger)
         {

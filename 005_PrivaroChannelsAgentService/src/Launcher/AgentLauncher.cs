@@ -31,8 +31,8 @@ namespace Privaro.Channels.AgentService.Launcher
         private readonly IProcessHelper processHelper;
         public bool Enabled { get; set; }
         /// <summary>
-        /// Milliseconds. It bounds both the outer timeout and each per-process wait, so the outer
-        /// timeout can fire first.
+        /// Milliseconds. It bounds both the outer timeout and each per-process wait; whichever ends
+        /// first, a process still running is killed.
         /// </summary>
         private readonly int MAXEXITDELAY = 10000;
 
@@ -164,9 +164,12 @@ namespace Privaro.Channels.AgentService.Launcher
                 // below still runs until the process exits or the delay passes.
                 pipeServer.SendStopMessage(sessionId);
 
-                // The overload called here takes the delay as milliseconds, and its result is not
-                // checked, so a process that is still running falls through without an error.
-                await process.WaitForExitAsync(MAXEXITDELAY);
+                // The overload called here takes the delay as milliseconds; a process still running
+                // after it throws, so the caller kills it.
+                if (!await process.WaitForExitAsync(MAXEXITDELAY))
+                {
+                    throw new TimeoutException($"Agent in session {sessionId} did not exit");
+                }
                 this.logger.LogDebug("Send SHUTDOWN message for session {sessionId}: {processId}", sessionId, processId);
 
             }

@@ -48,7 +48,7 @@ namespace Privaro.Channels.AgentService.Operations
                 // Download resource
                 ApplicationLoader.Start(
                     Utils.GetAgentPath(),
-                    $"--download-uri {QuoteArgument(url)} --file-name {QuoteArgument(fileName)} --dom {domainName} --user {userName}");
+                    $"--download-uri {QuoteArgument(url)} --file-name {QuoteArgument(fileName)} --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)}");
 
                 // If the file is missing, nothing is set, and the state left by the restore step
                 // stands.

@@ -37,7 +37,7 @@ namespace Privaro.Channels.AgentService.Operations
                 {
                     ApplicationLoader.Start(
                         Utils.GetAgentPath(),
-                        $"--reset-desk-img --reset-desk-img-style --dom {domainName} --user {userName}");
+                        $"--reset-desk-img --reset-desk-img-style --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)}");
                     return;
                 }
 
@@ -49,7 +49,7 @@ namespace Privaro.Channels.AgentService.Operations
                 // Download resource
                 ApplicationLoader.Start(
                     Utils.GetAgentPath(),
-                    $"--download-uri {QuoteArgument(url)} --file-name {QuoteArgument(fileName)} --dom {domainName} --user {userName}");
+                    $"--download-uri {QuoteArgument(url)} --file-name {QuoteArgument(fileName)} --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)}");
 
                 // If the file is missing, neither the CSP values nor the background are set.
                 if (false == File.Exists(filePath))
@@ -62,7 +62,7 @@ namespace Privaro.Channels.AgentService.Operations
                 //Set background
                 ApplicationLoader.Start(
                     Utils.GetAgentPath(),
-                    $"--desk-img {QuoteArgument(filePath)} --dom {domainName} --user {userName} --desk-img-style Stretch");
+                    $"--desk-img {QuoteArgument(filePath)} --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)} --desk-img-style Stretch");
             }
             catch (Exception ex)
             {

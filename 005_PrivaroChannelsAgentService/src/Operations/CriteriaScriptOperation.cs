@@ -31,7 +31,7 @@ namespace Privaro.Channels.AgentService.Operations
 
             ApplicationLoader.Start(
                 Utils.GetAgentPath(),
-                $"--srv-con-id {connectionId} --criteria {QuoteArgument(message.Content)} --dom {domainName} --user {userName}");
+                $"--srv-con-id {connectionId} --criteria {QuoteArgument(message.Content)} --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)}");
 
             Logger.Info($"Execution ended");
         }

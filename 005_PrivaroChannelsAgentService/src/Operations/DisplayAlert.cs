@@ -23,7 +23,7 @@ namespace Privaro.Channels.AgentService.Operations
 
             ApplicationLoader.Start(
                 Utils.GetAgentPath(),
-                $"--alert --srv-con-id {message.ConnectionId} --message {QuoteArgument(MessageHelper.Serialize(message))} --dom {domainName} --user {userName}");
+                $"--alert --srv-con-id {message.ConnectionId} --message {QuoteArgument(MessageHelper.Serialize(message))} --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)}");
 
             Logger.Info($"Execution ended");
         }

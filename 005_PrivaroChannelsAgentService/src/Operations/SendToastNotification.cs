@@ -25,7 +25,7 @@ namespace Privaro.Channels.AgentService.Operations
 
             ApplicationLoader.Start(
                 Utils.GetAgentPath(),
-                $"--toast --srv-con-id {message.ConnectionId} --message {QuoteArgument(MessageHelper.Serialize(message))} --dom {domainName} --user {userName}");
+                $"--toast --srv-con-id {message.ConnectionId} --message {QuoteArgument(MessageHelper.Serialize(message))} --dom {QuoteArgument(domainName)} --user {QuoteArgument(userName)}");
 
             Logger.Info($"Execution ended");
         }

@@ -104,9 +104,9 @@ public class CspRestorator : ICspRestorator
 
       // Opened from the 64-bit registry view, so a 32-bit process writes to the real key and not
       // to the WOW6432Node copy.
-      var openBaseKey = this.GetPersonalisationCSPKey();
+      using var openBaseKey = this.GetPersonalisationCSPKey();
       var iniConfig = new ConfigurationBuilder()
-        .AddIniFile(backupFilePath, optional: true, reloadOnChange: true)
+        .AddIniFile(backupFilePath, optional: true, reloadOnChange: false)
         .Build();
 
       // The INI section name is the full HKEY_LOCAL_MACHINE path. The subkey opened above is the
@@ -122,13 +122,13 @@ public class CspRestorator : ICspRestorator
         var value = iniConfig.GetSection(section)?.GetValue<string>(s);
         if (value != null)
         {
-          // When the backup value is NULL, the registry value is deleted. DeleteValue throws if
-          // the value does not exist, and this function then reports failure.
+          // When the backup value is NULL, the registry value is deleted; a value that is
+          // already absent counts as deleted.
           if ("NULL".Equals(value.ToUpper(), StringComparison.OrdinalIgnoreCase))
           {
-            openBaseKey.DeleteValue(s);
+            openBaseKey.DeleteValue(s, false);
           }
-          else if (openBaseKey.GetValue(s) != null)
+          else
           {
             // The status values are written as DWord from a string, and SetValue has to convert
             // that string into a number. A string that is not numeric throws and counts as
@@ -149,7 +149,7 @@ public class CspRestorator : ICspRestorator
 
   private RegistryKey GetPersonalisationCSPKey()
   {
-    RegistryKey local = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+    using RegistryKey local = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
     var openSubKey = local.OpenSubKey(PERSONALISATION_CSP_SUBKEY, true);
     if (openSubKey == null)
     {

@@ -116,11 +116,13 @@ namespace Microsoft.Win32
             });
         }
 
-        public void DeleteValue(string name)
+        public void DeleteValue(string name) => DeleteValue(name, true);
+
+        public void DeleteValue(string name, bool throwOnMissingValue)
         {
             EnsureWritable();
             var removed = Registry.Use(true, keys => keys.TryGetValue(this.name, out var values) && values.Remove(name ?? string.Empty));
-            if (!removed)
+            if (!removed && throwOnMissingValue)
             {
                 throw new ArgumentException("No value exists with that name.", nameof(name));
             }
