@@ -23,7 +23,13 @@ namespace Privaro.Channels.Agent.Alert
         /// </summary>
         private void Window_Activated(object sender, EventArgs e)
         {
-            Alert alert = new Alert(GetAlert(filePath));
+            AlertMessage message = GetAlert(filePath);
+            // A missing or invalid file has already asked the main window to close: no dialog.
+            if (message == null)
+            {
+                return;
+            }
+            Alert alert = new Alert(message);
             alert.Owner = this;
             alert.ShowDialog();
         }

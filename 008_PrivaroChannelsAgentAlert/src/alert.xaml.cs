@@ -104,12 +104,12 @@ namespace Privaro.Channels.Agent.Alert
         }
 
         /// <summary>
-        /// With a link set, a click only tries to open it; the window closes inside OpenUri, and
-        /// only if the link opens.
+        /// With a non-blank link set, a click only tries to open it; the window closes inside
+        /// OpenUri, and only if the link opens.
         /// </summary>
         private void OnButtonClicked(object sender, System.EventArgs e)
         {
-            if(link != null)
+            if(!String.IsNullOrEmpty(link?.Trim()))
             {
                 OpenUri(link);
                 return;
@@ -124,10 +124,10 @@ namespace Privaro.Channels.Agent.Alert
         /// </summary>
         public void CountdownTimer_Tick(object sender, System.EventArgs e)
         {
-            // The timer is never stopped, so this branch keeps running every second after the
-            // countdown ends.
+            // The timer stops once the countdown ends and the button is shown.
             if (delayCountdown <= 0)
             {
+                countdownTimer.Stop();
                 CloseButton.Visibility = Visibility.Visible;
                 CountdownLabel.Visibility = Visibility.Collapsed;
                 return;
@@ -266,7 +266,7 @@ namespace Privaro.Channels.Agent.Alert
             
             if (!String.IsNullOrEmpty(size?.Trim()))
             {
-                fontSize = Convert.ToDouble(size.Trim().Replace("px", ""));
+                fontSize = Convert.ToDouble(size.Trim().Replace("px", ""), System.Globalization.CultureInfo.InvariantCulture);
             }
             return fontSize;
         }
