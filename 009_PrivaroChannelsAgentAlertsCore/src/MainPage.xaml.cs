@@ -40,6 +40,13 @@ namespace Privaro.Channels.Agent.Alerts.Core
         {
             InitializeComponent();
 
+            // A missing or unreadable alert file has already asked the application to close: the
+            // page stays empty.
+            if (alert == null)
+            {
+                return;
+            }
+
             this.canClose = canClose;
 
             delayCountdown = alert.ClosingDelay;
@@ -292,14 +299,14 @@ namespace Privaro.Channels.Agent.Alerts.Core
 
         /// <summary>
         /// A trailing "px" is removed, so "14px" gives 14. Empty or whitespace input keeps 12. The
-        /// number is parsed with the current culture.
+        /// number is parsed with the invariant culture.
         /// </summary>
         double GetFontSize(string size)
         {
             double fontSize = DEFAULT_FONT_SIZE;
             if (!string.IsNullOrEmpty(size?.Trim()))
             {
-                fontSize = Convert.ToDouble(size.Trim().Replace("px", ""));
+                fontSize = Convert.ToDouble(size.Trim().Replace("px", ""), System.Globalization.CultureInfo.InvariantCulture);
             }
             return fontSize;
         }
@@ -365,9 +372,9 @@ namespace Privaro.Channels.Agent.Alerts.Core
 
                 var imageData = Convert.FromBase64String(base64Image);
                 var size = converter?.FitToImage(imageData);
-                var ms = new MemoryStream(imageData);
 
-                var img = ImageSource.FromStream(() => ms);
+                // Each load gets a stream of its own.
+                var img = ImageSource.FromStream(() => new MemoryStream(imageData));
                 ConvertedImage.Source = img;
                 // Without a fit service the image keeps its default height.
                 if (size != null)

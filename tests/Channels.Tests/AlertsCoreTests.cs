@@ -64,6 +64,11 @@ public class AlertsCoreTests : ICloseApplication, IOpenUri, IFitToImage
         Assert.Equal(Color.FromHex("#1E50C8"), Named<StackLayout>(page, "Header").BackgroundColor);
         Assert.True(Named<ScrollView>(page, "TextContainer").IsVisible);
         Assert.False(Named<StackLayout>(page, "ImageContainer").IsVisible);
+
+        // A missing file asks the application to close and leaves the page empty.
+        var empty = (MainPage)new App(Path.Combine(TestEnvironment.NewFolder(), "missing.xml")).MainPage;
+        Assert.Empty(Named<StackLayout>(empty, "ContentLayout").Children);
+        Assert.Equal(1, closed);
     }
 
     [Fact]
