@@ -116,7 +116,7 @@ namespace Privaro.Channels.Agent
             catch (Exception e)
             {
                 Logger.Info($"PostReadAckError: {e}");
-                throw;
+                return null;
             }
         }
 
@@ -149,7 +149,7 @@ namespace Privaro.Channels.Agent
                     string userNameVariable = GetPropertyValue(args, "userName");
                     Logger.Trace($"User informations: connectionId={serverConnectionIdVariable}, domainName={domainNameVariable}, userName={userNameVariable}");
 
-                    string messageSerialized = args.LastOrDefault();
+                    string messageSerialized = string.Join(";", args.SkipWhile(part => !part.StartsWith("{")));
                     if (!string.IsNullOrEmpty(messageSerialized) && !string.IsNullOrEmpty(domainNameVariable) && !string.IsNullOrEmpty(userNameVariable))
                     {
                         message = JsonConvert.DeserializeObject<Message>(messageSerialized);
@@ -168,6 +168,7 @@ namespace Privaro.Channels.Agent
                 catch (Exception e)
                 {
                     Logger.Error("Unknown error: " + e.Message);
+                    message = null;
                 }
             }
 

@@ -67,7 +67,7 @@ namespace Privaro.Channels.Agent
                 }
                 else
                 {
-                    Logger.Warn($"Failed to send acknowledgment with code {(int)(postResponse.StatusCode)} : {postResponse.StatusCode}");
+                    Logger.Warn($"Failed to send acknowledgment with code {(int?)postResponse?.StatusCode} : {postResponse?.StatusCode}");
                 }
             }
             catch (Exception e)

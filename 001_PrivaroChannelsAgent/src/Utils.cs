@@ -159,7 +159,7 @@ namespace Privaro.Channels.Agent
         {
             T result = null;
             HttpResponseMessage response = await GetAsync(uri);
-            if (response != null)
+            if (response != null && response.IsSuccessStatusCode)
             {
                 result = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
             }
@@ -182,10 +182,12 @@ namespace Privaro.Channels.Agent
             get
             {
                 var headerValue = authenticationHeaderValue;
-                if (null == headerValue)
+                if (null == headerValue || DateTime.UtcNow >= authenticationHeaderValueValidTo)
                 {
                     headerValue = GetAuthenticationHeaderValue();
                     authenticationHeaderValue = headerValue;
+                    // The token lasts the handler's default lifetime; a new one is made a minute before it ends
+                    authenticationHeaderValueValidTo = DateTime.UtcNow.AddMinutes(JwtSecurityTokenHandler.DefaultTokenLifetimeInMinutes - 1);
                 }
 
                 return headerValue;
@@ -227,7 +229,7 @@ namespace Privaro.Channels.Agent
 
         public static string GetSseConnectionUrl(string domainName, string userName)
         {
-            return ($@"{ChannelsConfiguration.SseServerUrl}" + @"/sse/api/v2/sse?domainName=" + domainName + @"&userName=" + userName);
+            return ($@"{ChannelsConfiguration.SseServerUrl}" + @"/sse/api/v2/sse?domainName=" + Uri.EscapeDataString(domainName) + @"&userName=" + Uri.EscapeDataString(userName));
                     
         }
         public static string GetSetCriteriaValuesUrl(string srvConnectionId)
@@ -276,11 +278,16 @@ namespace Privaro.Channels.Agent
                     if (retry)
                     {
                         Logger.Info($"Failed to query url {requestUri} with code {(int?)response?.StatusCode} : {response?.StatusCode}");
-                        Logger.Info($"New attempt in {millisecondsDelay / 1000}s ...");
-                        await Task.Delay(millisecondsDelay);
+                        if (nbOfAttempts < maxNbOfAttempts)
+                        {
+                            Logger.Info($"New attempt in {millisecondsDelay / 1000}s ...");
+                            response?.Dispose();
+                            response = null;
+                            await Task.Delay(millisecondsDelay);
+                        }
                     }
                 }
-            } while ((nbOfAttempts <= maxNbOfAttempts) && retry);
+            } while ((nbOfAttempts < maxNbOfAttempts) && retry);
 
             return response;
         }
@@ -316,5 +323,6 @@ namespace Privaro.Channels.Agent
         private const string PERSONALISATION_CSP_KEY = @"SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP";
         private const string AUTHENTICATIONSCHEME = "Bearer";
         private static AuthenticationHeaderValue authenticationHeaderValue = null;
+        private static DateTime authenticationHeaderValueValidTo;
     }
 }

@@ -142,6 +142,20 @@ public class AgentJobRulesTests(StandInServerFixture fixture)
     }
 
     [Fact]
+    public void DebounceDispatcher_survives_a_failing_action_and_runs_the_next()
+    {
+        var dispatcher = new DebounceDispatcher(NullLogger<DebounceDispatcher>.Instance);
+        using var failed = new ManualResetEventSlim();
+        using var ran = new ManualResetEventSlim();
+
+        dispatcher.Debounce(10, () => { failed.Set(); throw new InvalidOperationException("unreachable server"); });
+        Assert.True(failed.Wait(5000));
+        dispatcher.Debounce(200, () => { ran.Set(); return Task.CompletedTask; });
+
+        Assert.True(ran.Wait(5000));
+    }
+
+    [Fact]
     public void Reconnect_backoff_windows_grow_then_stay_at_30_to_60_seconds()
     {
         Assert.Equal(TimeSpan.Zero, new Backoff(0).For(1));

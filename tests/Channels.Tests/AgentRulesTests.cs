@@ -28,6 +28,8 @@ public class AgentRulesTests
         var own = Configuration(new AppSettings { SseServerUrl = "http://127.0.0.1:1", ResourcesServerUrl = null });
         Assert.Equal("http://127.0.0.1:1", own.SseServerUrl);
         Assert.Equal("http://127.0.0.1:1", own.ResourcesServerUrl);
+        Assert.Equal("http://127.0.0.1:1", Configuration(new AppSettings { SseServerUrl = "http://127.0.0.1:1", ResourcesServerUrl = "" }).ResourcesServerUrl);
+        Assert.Equal("http://127.0.0.1:1", Configuration(new AppSettings { SseServerUrl = "http://127.0.0.1:1", ResourcesServerUrl = "DEFAULT_SAAS" }).ResourcesServerUrl);
 
         var split = Configuration(new AppSettings { SseServerUrl = "", ResourcesServerUrl = "http://127.0.0.1:2" });
         Assert.Equal("https://sse-server.example", split.SseServerUrl);

@@ -38,15 +38,15 @@ namespace Privaro.Channels.Agent.Compat
         /// </summary>
         void SetSlideshow(IntPtr items);
         IntPtr GetSlideshow();
-        void SetSlideshowOptions(DesktopSlideshowDirection options, uint slideshowTick);
+        void SetSlideshowOptions(DesktopSlideshowOptions options, uint slideshowTick);
         /// <summary>
         /// PreserveSig returns the raw HRESULT as uint instead of throwing, so callers must check
         /// it themselves.
         /// </summary>
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        uint GetSlideshowOptions(out DesktopSlideshowDirection options, out uint slideshowTick);
+        uint GetSlideshowOptions(out DesktopSlideshowOptions options, out uint slideshowTick);
         void AdvanceSlideshow([MarshalAs(UnmanagedType.LPWStr)] string monitorID, [MarshalAs(UnmanagedType.I4)] DesktopSlideshowDirection direction);
-        DesktopSlideshowDirection GetStatus();
-        bool Enable();
+        DesktopSlideshowState GetStatus();
+        void Enable([MarshalAs(UnmanagedType.Bool)] bool enable);
     }
 }

@@ -44,7 +44,7 @@ namespace Privaro.Channels.Agent.Helpers
 
                 logger.LogInformation("XML file {XmlPath} exists", xmlPath);
 
-                var response = await PostDeliveryAckAsync(message);
+                using var response = await PostDeliveryAckAsync(message);
 
                 if (response != null && response.IsSuccessStatusCode)
                 {
@@ -80,7 +80,7 @@ namespace Privaro.Channels.Agent.Helpers
 
             if (message.Options != null && message.Options.TryGetValue(AckMessageOptionsKey.HasReadAck, out object? value) && System.Convert.ToBoolean(value))
             {
-                await PostReadAckAsync(message);
+                (await PostReadAckAsync(message))?.Dispose();
             }
         }
 

@@ -125,6 +125,11 @@ namespace Privaro.Channels.Agent.Helpers
             catch (Exception e)
             {
                 logger.LogError(e.Message);
+                // Only a failed download gets here with the file on disk: it is partial, so it goes
+                if (fileSystem.File.Exists(filePath))
+                {
+                    fileSystem.File.Delete(filePath);
+                }
             }
 
             return filePath;
@@ -183,12 +188,17 @@ namespace Privaro.Channels.Agent.Helpers
                     if (retry)
                     {
                         logger.LogInformation("Failed to query url {RequestUri} with code {ResponseStatusCode}", requestUri, response?.StatusCode);
-                        logger.LogInformation("New attempt in {Delay}s ...", millisecondsDelay / 1000);
-                        await Task.Delay(millisecondsDelay);
+                        if (nbOfAttempts < maxNbOfAttempts)
+                        {
+                            logger.LogInformation("New attempt in {Delay}s ...", millisecondsDelay / 1000);
+                            response?.Dispose();
+                            response = null;
+                            await Task.Delay(millisecondsDelay);
+                        }
                     }
                 }
             }
-            while (nbOfAttempts <= maxNbOfAttempts & retry);
+            while (nbOfAttempts < maxNbOfAttempts & retry);
 
             return response;
         }
@@ -207,7 +217,7 @@ namespace Privaro.Channels.Agent.Helpers
 
         private void UpdateAcceptHeader(string acceptHeader, HttpClient httpClient)
         {
-            if (httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Accept", acceptHeader))
+            if (!httpClient.DefaultRequestHeaders.Contains("Accept"))
             {
                 httpClient.DefaultRequestHeaders.Add("Accept", acceptHeader);
             }

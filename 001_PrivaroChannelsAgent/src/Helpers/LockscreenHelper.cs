@@ -86,8 +86,7 @@ namespace Privaro.Channels.Agent.Helpers
         }
 
         /// <summary>
-        /// Copies the current lock screen image to imagePath and returns true unless an exception
-        /// is thrown.
+        /// Copies the current lock screen image to imagePath and returns true when it was written.
         /// </summary>
         public async Task<bool> SaveCurrentLockscreenImageAsync(string imagePath)
         {
@@ -107,15 +106,13 @@ namespace Privaro.Channels.Agent.Helpers
                                 await inputStream.AsStreamForRead().CopyToAsync(fileStream);
                             }
                         }
+                        result = true;
                     }
                     else
                     {
                         logger.LogWarning("Insufficient right to read the lockscreen image stream");
                     }
                 }
-
-                // Also true when the stream could not be read and nothing was written.
-                result = true;
             }
             catch (Exception exception)
             {

@@ -85,9 +85,7 @@ namespace Privaro.Channels.Agent.Helpers
 
                 foreach (var path in fileSystem.Directory.EnumerateFiles(logDirectory))
                 {
-                    DateTime lastWriteTime = fileSystem.File.GetLastWriteTime(path);
-                    // Compares UtcNow with the local-time GetLastWriteTime, so the 30-day age is
-                    // off by the local UTC offset.
+                    DateTime lastWriteTime = fileSystem.File.GetLastWriteTimeUtc(path);
                     if ((DateTime.UtcNow - lastWriteTime).TotalDays > 30)
                     {
                         fileSystem.File.Delete(path);

@@ -43,14 +43,14 @@ namespace Privaro.Channels.Agent.Helpers
         }
 
         /// <summary>
-        /// The serialized message is always the last ';'-separated part of the launch string built
-        /// in BuildToast. A ';' inside the JSON would split it.
+        /// The serialized message always ends the launch string built in BuildToast: it is taken
+        /// from its first ';'-separated part that opens a JSON object, so a ';' inside it is kept.
         /// </summary>
         public Message GetMessageFromArgument(string arguments)
         {
             Message result = null;
 
-            var json = arguments.Split(';').LastOrDefault();
+            var json = string.Join(";", arguments.Split(';').SkipWhile(part => !part.StartsWith("{")));
             if (!string.IsNullOrEmpty(json))
             {
                 result = JsonConvert.DeserializeObject<Message>(json);

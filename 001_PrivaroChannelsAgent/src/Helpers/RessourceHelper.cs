@@ -61,7 +61,7 @@ namespace Privaro.Channels.Agent.Helpers
         }
 
         /// <summary>
-        /// Returns null when GetAsync returns null; the response status is not checked before the
+        /// Returns null when GetAsync returns null or an unsuccessful response; only a successful
         /// body is deserialized.
         /// </summary>
         public async Task<T> GetFromServerAsync<T>(string uri) where T : class
@@ -69,7 +69,7 @@ namespace Privaro.Channels.Agent.Helpers
             T result = null;
 
             var response = await httpRequestHelper.GetAsync(uri);
-            if (response != null)
+            if (response != null && response.IsSuccessStatusCode)
             {
                 result = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
             }

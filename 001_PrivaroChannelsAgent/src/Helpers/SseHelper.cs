@@ -69,12 +69,12 @@ namespace Privaro.Channels.Agent.Helpers
 
 
         /// <summary>
-        /// Domain and user names are inserted without URL encoding, so characters such as &amp; or
-        /// = would change the query string.
+        /// Domain and user names are URL encoded, so characters such as &amp; or = keep to their
+        /// own query value.
         /// </summary>
         public string GetSseConnectionUrl(string domainName, string userName)
         {
-            return $"{configuration.SseServerUrl}/sse/api/v2/sse?domainName={domainName}&userName={userName}";
+            return $"{configuration.SseServerUrl}/sse/api/v2/sse?domainName={Uri.EscapeDataString(domainName)}&userName={Uri.EscapeDataString(userName)}";
         }
 
 

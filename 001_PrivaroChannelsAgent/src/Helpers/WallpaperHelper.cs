@@ -83,9 +83,7 @@ namespace Privaro.Channels.Agent.Helpers
                 {
                     try
                     {
-                        // TimeSpan.Minutes is the minutes component, so this becomes true only at
-                        // 3 minutes elapsed, not just after 2.
-                        if ((DateTime.UtcNow - startTime).Minutes > 2)
+                        if ((DateTime.UtcNow - startTime).TotalMinutes > 2)
                         {
                             isWallpaperChanged = true;
                             logger.LogError("Retrying for more than 2 minutes, aborting Wallpaper change");

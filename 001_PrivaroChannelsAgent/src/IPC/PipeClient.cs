@@ -63,11 +63,11 @@ namespace Privaro.Channels.Agent.IPC
         {
             using (StreamReader reader = new StreamReader(pipeClient))
             {
-                // The token is only checked between lines, so a pending ReadLineAsync keeps
-                // waiting until a line arrives or the pipe closes.
+                // The token also cancels a pending ReadLineAsync, so listening ends without waiting
+                // for a line or for the pipe to close.
                 while (!token.IsCancellationRequested)
                 {
-                    string? line = await reader.ReadLineAsync();
+                    string? line = await reader.ReadLineAsync(token);
                     // Null means the server closed the pipe, which ends listening without calling
                     // the callback.
                     if (line == null)

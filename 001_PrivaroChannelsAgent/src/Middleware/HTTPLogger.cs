@@ -29,6 +29,8 @@ namespace Privaro.Channels.Agent.Middleware
         private readonly ITimeProvider timeProvider;
         private readonly IDateHelper dateHelper;
         private readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+        // One writer at a time, so two entries saved together do not fight over the same file
+        private static readonly System.Threading.SemaphoreSlim saveLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public HttpLogger(IHttpRequestHelper httpRequestHelper, IRessourceHelper ressourceHelper, IPathsHelper pathsHelper, IFileSystem fileSystem, ITimeProvider timeProvider, IDateHelper dateHelper)
         {
@@ -69,13 +71,13 @@ namespace Privaro.Channels.Agent.Middleware
                 }
             };
             // Serialize log entry to JSON
-            var queryContent = new StringContent(System.Text.Json.JsonSerializer.Serialize(logEntries), Encoding.UTF8, "application/json");
+            using var queryContent = new StringContent(System.Text.Json.JsonSerializer.Serialize(logEntries), Encoding.UTF8, "application/json");
 
             // Make POST request without retry
             var url = ressourceHelper.PostAgentLogsUrl();
             // No retry, so one failed post goes straight to the file rather than delaying or
             // repeating.
-            var response = await httpRequestHelper.PostNoRetryAsync(url, queryContent);
+            using var response = await httpRequestHelper.PostNoRetryAsync(url, queryContent);
             // Check if the request was successful
             if (response == null || !response.IsSuccessStatusCode)
             {
@@ -99,6 +101,7 @@ namespace Privaro.Channels.Agent.Middleware
             var logFileName = $"log-{now:yyyy-MM-dd}.csv";
             var logFilePath = Path.Combine(logDirectory, logFileName);
             var logEntryString = dateHelper.FormatToExtendedIsoString(logEntry.TimeStamp) + ";" + logEntry.Message;
+            await saveLock.WaitAsync();
             try
             {
                 // Opened in append mode and closed after each line; write failures are only logged
@@ -112,6 +115,10 @@ namespace Privaro.Channels.Agent.Middleware
             catch (Exception ex)
             {
                 logger.Error(ex, "Failed to save log to CSV");
+            }
+            finally
+            {
+                saveLock.Release();
             }
         }
     }

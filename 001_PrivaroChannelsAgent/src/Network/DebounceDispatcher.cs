@@ -34,10 +34,20 @@ namespace Privaro.Channels.Agent.Network
                 // Disposing the old timer under the lock keeps two overlapping calls from both
                 // leaving a live timer.
                 timer?.Dispose();
-                // Timeout.Infinite makes this a one-shot timer, and the async lambda means
-                // exceptions from the action are not observed here.
+                // Timeout.Infinite makes this a one-shot timer; an exception from the action is
+                // logged here, so it does not end the process from the thread pool.
                 timer = new Timer(
-                    async _ => await action(),
+                    async _ =>
+                    {
+                        try
+                        {
+                            await action();
+                        }
+                        catch (Exception e)
+                        {
+                            logger.LogError(e, "The debounced action failed");
+                        }
+                    },
                     null,
                     milliseconds,
                     Timeout.Infinite

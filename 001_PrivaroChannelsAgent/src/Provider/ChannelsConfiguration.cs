@@ -47,11 +47,11 @@ namespace Privaro.Channels.Agent.Provider
                 {
                     string? tmpResourcesServerUrl = appsettings.ResourcesServerUrl;
                     // The resources default applies only when the SSE URL is itself the default;
-                    // otherwise an empty value means the resources are served by the SSE server.
+                    // otherwise an empty or default value means the resources are served by the SSE server.
                     if ((string.IsNullOrEmpty(tmpResourcesServerUrl) || tmpResourcesServerUrl.ToUpperInvariant() == DEFAULTSAAS) && SseServerUrl == DEFAULTSSEURL)
                         resourcesServerUrl = DEFAULTRESOURCESURL;
                     else
-                        resourcesServerUrl = tmpResourcesServerUrl ?? SseServerUrl;
+                        resourcesServerUrl = string.IsNullOrEmpty(tmpResourcesServerUrl) || tmpResourcesServerUrl.ToUpperInvariant() == DEFAULTSAAS ? SseServerUrl : tmpResourcesServerUrl;
                 }
                 return resourcesServerUrl;
             }

@@ -79,10 +79,9 @@ namespace Privaro.Channels.Agent.SSE
         /// <see cref="https://github.com/launchdarkly/dotnet-eventsource"/>
         public async Task ConnectAsync()
         {
-            // The connection is refused only when both names are empty; with one of them missing
-            // it still proceeds and the null-forgiving operators below pass that value to the URL
-            // builder.
-            if (String.IsNullOrEmpty(userSettings.UserName) && String.IsNullOrEmpty(userSettings.DomainName))
+            // The connection is refused when either name is empty, so the null-forgiving operators
+            // below only pass known values to the URL builder.
+            if (String.IsNullOrEmpty(userSettings.UserName) || String.IsNullOrEmpty(userSettings.DomainName))
             {
                 logger.LogError("User name or/and domain name unknown: unable to initiate a connection");
             }
@@ -124,8 +123,8 @@ namespace Privaro.Channels.Agent.SSE
             try
             {
                 logger.LogInformation("Instantiating new event source reader");
-                // If building the reader throws, the field keeps its previous value and no
-                // handlers are attached; the exception is only logged.
+                // If building the reader throws, the field is cleared, so no stale reader is started;
+                // the exception is only logged.
                 eventSourceReader = GetNewEventSourceReader();
                
                 // The async lambda makes this handler async void, so the library does not wait for
@@ -141,6 +140,7 @@ namespace Privaro.Channels.Agent.SSE
             catch (Exception exception)
             { 
                 logger.LogWarning(exception,"Unexpected exception while initializing the connection : {Message}", exception.Message);
+                eventSourceReader = null;
             }
             finally
             {

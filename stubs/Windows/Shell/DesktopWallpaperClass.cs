@@ -51,10 +51,10 @@ namespace Privaro.Channels.Agent.Compat
         public uint GetBackgroundColor() => throw new NotSupportedException();
         public void SetSlideshow(IntPtr items) => throw new NotSupportedException();
         public IntPtr GetSlideshow() => throw new NotSupportedException();
-        public void SetSlideshowOptions(DesktopSlideshowDirection options, uint slideshowTick) => throw new NotSupportedException();
-        public uint GetSlideshowOptions(out DesktopSlideshowDirection options, out uint slideshowTick) => throw new NotSupportedException();
+        public void SetSlideshowOptions(DesktopSlideshowOptions options, uint slideshowTick) => throw new NotSupportedException();
+        public uint GetSlideshowOptions(out DesktopSlideshowOptions options, out uint slideshowTick) => throw new NotSupportedException();
         public void AdvanceSlideshow(string monitorID, DesktopSlideshowDirection direction) => throw new NotSupportedException();
-        public DesktopSlideshowDirection GetStatus() => throw new NotSupportedException();
-        public bool Enable() => throw new NotSupportedException();
+        public DesktopSlideshowState GetStatus() => throw new NotSupportedException();
+        public void Enable(bool enable) => throw new NotSupportedException();
     }
 }
