@@ -2,7 +2,7 @@
 // Linux): internal copies linked as source into the projects that call them. Values are kept in
 // registry.json in the stand-in folder, shared by every process; key names are case-insensitive.
 // Windows semantics: a missing key gives null, a missing value the default, DeleteValue of a
-// missing value throws, a DWord set from a numeric string is stored as a number.
+// missing value throws when asked to, a DWord set from a numeric string is stored as a number.
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
@@ -115,8 +115,6 @@ namespace Microsoft.Win32
                 return true;
             });
         }
-
-        public void DeleteValue(string name) => DeleteValue(name, true);
 
         public void DeleteValue(string name, bool throwOnMissingValue)
         {
