@@ -55,7 +55,7 @@ namespace Privaro.Security.Crypt.Helpers
             var salt = backToBytes.Take(saltSize).ToArray();
 
             // Take the hash that is in the hash :).
-            var hash = backToBytes.ToArray().Skip(saltSize).ToArray();
+            var hash = backToBytes.Skip(saltSize).ToArray();
 
             // Same as before.
             var argon2id = new Argon2id(Encoding.UTF8.GetBytes(password));

@@ -10,12 +10,11 @@ namespace Privaro.Security.Crypt.Helpers
     public class CryptHelper
     {
         // Methode à appeler coté serveur pour crypter un password
-        public static string GetCryptSecurityData(string value, int workFactory = 12)
+        public static string GetCryptSecurityData(string value, int workFactor = 12)
         {
             // des compléments d'information ici: https://security.stackexchange.com/questions/52489/how-much-is-too-much-for-bcrypts-work-factor
-            string salt = BCrypt.Net.BCrypt.GenerateSalt(workFactory, 'a');
-            var retour = BCrypt.Net.BCrypt.HashPassword(value, salt);
-            return retour;
+            string salt = BCrypt.Net.BCrypt.GenerateSalt(workFactor, 'a');
+            return BCrypt.Net.BCrypt.HashPassword(value, salt);
         }
 
 
@@ -99,8 +98,7 @@ namespace Privaro.Security.Crypt.Helpers
             {
                 return null;
             }
-            var retour = AesDecryptStringFromBytes(dataCrypted, aesAlg);
-            return retour;
+            return AesDecryptStringFromBytes(dataCrypted, aesAlg);
         }
 
         // Methode d'encryptage d'un string en byte[]
@@ -108,8 +106,7 @@ namespace Privaro.Security.Crypt.Helpers
         {
             if (data != "")
             {
-                var retour = AesEncryptStringToBytes(data, aesAlg);
-                return retour;
+                return AesEncryptStringToBytes(data, aesAlg);
             }
             else return null;
         }
@@ -122,8 +119,7 @@ namespace Privaro.Security.Crypt.Helpers
         public static byte[] GetRandomWidgetPassword(AesCryptoServiceProvider aesAlg)
         {
             var widgetPassword = Guid.NewGuid().ToString();
-            var retour = AesEncryptStringToBytes(widgetPassword, aesAlg);
-            return retour;
+            return AesEncryptStringToBytes(widgetPassword, aesAlg);
         }
 
 
@@ -144,10 +140,7 @@ namespace Privaro.Security.Crypt.Helpers
             // The initialization-vector of this data stands before it
             var bytesArray = Convert.FromBase64String(encryptedBase64);
             aesProvider.IV = bytesArray.Take(16).ToArray();
-            string decryptedString = AesDecryptStringFromBytes(bytesArray.Skip(16).ToArray(), aesProvider);
-
-            //Finally we return decrypted string
-            return decryptedString;
+            return AesDecryptStringFromBytes(bytesArray.Skip(16).ToArray(), aesProvider);
         }
 
         /// <summary>
@@ -165,10 +158,7 @@ namespace Privaro.Security.Crypt.Helpers
             aesProvider.GenerateIV();
 
             // The initialization-vector stands before the encrypted data
-            string encryptedString = Convert.ToBase64String(aesProvider.IV.Concat(AesEncryptStringToBytes(textToEncrypt, aesProvider)).ToArray());
-
-            //Finally we return encrypted string
-            return encryptedString;
+            return Convert.ToBase64String(aesProvider.IV.Concat(AesEncryptStringToBytes(textToEncrypt, aesProvider)).ToArray());
         }
 
 
@@ -188,9 +178,7 @@ namespace Privaro.Security.Crypt.Helpers
             // Construct the path of key-file that holds private-key and initialization-vector
             string filePath = Path.Combine(vaultPath, $"{companyId}_{usageName}");
 
-            var aesProvider = ReadOrCreateKeyFile(filePath);
-
-            return aesProvider;
+            return ReadOrCreateKeyFile(filePath);
         }
 
         /// <summary>
@@ -204,9 +192,9 @@ namespace Privaro.Security.Crypt.Helpers
             if (File.Exists(filePath))
             {
                 string keyBase64 = File.ReadAllText(filePath);
-                int IvLenghtInBase64 = 24;
-                byte[] iv = Convert.FromBase64String(keyBase64.Substring(0, IvLenghtInBase64));
-                byte[] key = Convert.FromBase64String(keyBase64.Substring(IvLenghtInBase64));
+                int ivLengthInBase64 = 24;
+                byte[] iv = Convert.FromBase64String(keyBase64.Substring(0, ivLengthInBase64));
+                byte[] key = Convert.FromBase64String(keyBase64.Substring(ivLengthInBase64));
 
                 // return provider filled with our key and iv
                 return new AesCryptoServiceProvider { Key = key, IV = iv };
@@ -228,9 +216,9 @@ namespace Privaro.Security.Crypt.Helpers
 
             aesProvider.GenerateIV();
             aesProvider.GenerateKey();
-            string key_ = Convert.ToBase64String(aesProvider.Key);
-            string iv_ = Convert.ToBase64String(aesProvider.IV);
-            File.WriteAllText(filePath, iv_ + key_);
+            string key = Convert.ToBase64String(aesProvider.Key);
+            string iv = Convert.ToBase64String(aesProvider.IV);
+            File.WriteAllText(filePath, iv + key);
 
             return aesProvider;
         }

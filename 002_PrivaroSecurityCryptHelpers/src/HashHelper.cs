@@ -18,12 +18,12 @@ namespace Privaro.Security.Crypt.Helpers
                 throw new FileNotFoundException("Le fichier n'existe pas: " + filePath);
             }
 
-            using (SHA256 SHA256 = SHA256Managed.Create())
+            using (SHA256 sha256 = SHA256.Create())
             {
                 using (FileStream fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read))
                 {
                     fileStream.Position = 0;
-                    byte[] hashValue = SHA256.ComputeHash(fileStream);
+                    byte[] hashValue = sha256.ComputeHash(fileStream);
                     return ByteArrayToString(hashValue);
                 }
             }
