@@ -17,8 +17,8 @@ namespace Channels.Tests;
 internal sealed class TestPaths(IPathsHelper paths, string folder) : IPathsHelper
 {
     public string ProgramFilesFolderPath() => paths.ProgramFilesFolderPath();
-    public string AgentFolderPath() => Path.Combine(folder, "Agent", "ChannelsAgent.exe");
-    public string ServiceFolderPath() => paths.ServiceFolderPath();
+    public string AgentExecutablePath() => Path.Combine(folder, "Agent", "ChannelsAgent.exe");
+    public string ServiceExecutablePath() => paths.ServiceExecutablePath();
     public string AppSettingsPath() => Path.Combine(folder, "appsettings.json");
     public string ProgramDataFolderPath() => paths.ProgramDataFolderPath();
     public string ImagesFolderPath() => paths.ImagesFolderPath();

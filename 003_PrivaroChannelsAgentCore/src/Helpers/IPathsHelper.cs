@@ -7,8 +7,8 @@ namespace Privaro.Channels.Agent.Core.Helpers
     public interface IPathsHelper
     {
         string ProgramFilesFolderPath();
-        string AgentFolderPath();
-        string ServiceFolderPath();
+        string AgentExecutablePath();
+        string ServiceExecutablePath();
         string AppSettingsPath();
         string ProgramDataFolderPath();
         string ImagesFolderPath();

@@ -49,21 +49,17 @@ namespace Privaro.Channels.Agent.Core.Helpers
             return fileSystem.Path.Combine(programFilesFolderPath, PRIVARO, CHANNELS_AGENT);
         }
 
-        public string AgentFolderPath()
+        public string AgentExecutablePath()
         {
             var agentFolderPath = fileSystem.Path.Combine(ProgramFilesFolderPath(), AGENT);
 
-            // Despite the name, this returns the full path of the agent executable, not its
-            // folder.
             return $"{agentFolderPath}{Path.DirectorySeparatorChar}{AGENT_EXE}";
         }
 
-        public string ServiceFolderPath()
+        public string ServiceExecutablePath()
         {
             var serviceFolderPath = fileSystem.Path.Combine(ProgramFilesFolderPath(), SERVICE);
 
-            // Despite the name, this returns the full path of the service executable, not its
-            // folder.
             return $"{serviceFolderPath}{Path.DirectorySeparatorChar}{SERVICE_EXE}";
         }
 

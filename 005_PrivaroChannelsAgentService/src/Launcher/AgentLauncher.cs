@@ -63,7 +63,7 @@ namespace Privaro.Channels.AgentService.Launcher
             // Before starting agent, prepare pipe to receive shutdown messages
             pipeServer.AddShutdownPipe(sessionId);
 
-            var agent = this.applicationLoader.StartProcessInSession((uint)sessionId, pathsHelper.AgentFolderPath(), "");
+            var agent = this.applicationLoader.StartProcessInSession((uint)sessionId, pathsHelper.AgentExecutablePath(), "");
             if (!agent)
             {
                 this.logger.LogError("Error, service did not succeed to launch agent in session {Id}", sessionId);
