@@ -77,10 +77,10 @@ public class ChannelsAgentService : BackgroundService, IChannelsAgentService
     while (!stoppingToken.IsCancellationRequested)
     {
       var now = DateTimeOffset.Now;
-      var ellapsedTimeSinceLastPurge = now - dateOfLastPurge;
+      var elapsedTimeSinceLastPurge = now - dateOfLastPurge;
       // The check is strictly greater-than, and it runs only once per loop pass, so purges happen
       // about every 24 hours plus up to one watchdog delay.
-      if (ellapsedTimeSinceLastPurge > delayBetweenPurges)
+      if (elapsedTimeSinceLastPurge > delayBetweenPurges)
       {
         logger.LogInformation("* Begin Purge ressources folders");
         sharedFileHelper.DeleteOldFiles(pathsHelper.ImagesFolderPath(), "Images");
@@ -127,7 +127,7 @@ public class ChannelsAgentService : BackgroundService, IChannelsAgentService
   /// <summary>
   /// Check if the agent is running in each active session and start it if it is not
   /// </summary>
-  public void Watchdog(List<SessionInfo> activesSessions)
+  public void Watchdog(List<SessionInfo> activeSessions)
   {
     // Check if the agent is running in each session and start it if it is not
     var timer = new Stopwatch();
@@ -135,7 +135,7 @@ public class ChannelsAgentService : BackgroundService, IChannelsAgentService
     logger.LogDebug("***********************");
     logger.LogDebug("* Watchdog is running *");
     logger.LogDebug("***********************");
-    var idOpenSessions = activesSessions.Select(activeSession => activeSession.Id);
+    var idOpenSessions = activeSessions.Select(activeSession => activeSession.Id);
     // Sessions are handled one after another. StartAgent returns once the launch call is made and
     // only logs a failure, so a failed start does not stop the other sessions from being checked.
     foreach (var sessionId in idOpenSessions)
@@ -163,7 +163,7 @@ public class ChannelsAgentService : BackgroundService, IChannelsAgentService
   {
     Stopwatch stopWatch = new();
     stopWatch.Start();
-    var AgentStopped = 0;
+    var agentsStopped = 0;
     logger.LogDebug("Channels Agent Service Stopping : {Time}", DateTimeOffset.Now);
     // Turned off before the agents are stopped, presumably so the launcher will not start new
     // agents while shutdown is running.
@@ -172,8 +172,8 @@ public class ChannelsAgentService : BackgroundService, IChannelsAgentService
     await agentLauncher.StopAgentsAsync(idOpenSessions);
     stopWatch.Stop();
     logger.LogDebug("Channels Agent Service Stopped at: {Time}", DateTimeOffset.Now);
-    // AgentStopped is never incremented, so this log line always reports 0 agents.
-    logger.LogDebug("Time execution in ms: {EllapsedTime} for {Int} agents", stopWatch.ElapsedMilliseconds, AgentStopped);
+    // agentsStopped is never incremented, so this log line always reports 0 agents.
+    logger.LogDebug("Time execution in ms: {EllapsedTime} for {Int} agents", stopWatch.ElapsedMilliseconds, agentsStopped);
     await base.StopAsync(cancellationToken);
   }
 

@@ -11,6 +11,6 @@ namespace Privaro.Channels.AgentService
         /// <summary>
         /// Starts the agent if it's not running
         /// </summary>
-        void Watchdog(List<SessionInfo> activesSessions);
+        void Watchdog(List<SessionInfo> activeSessions);
     }
 }

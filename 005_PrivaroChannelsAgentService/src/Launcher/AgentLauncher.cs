@@ -63,8 +63,8 @@ namespace Privaro.Channels.AgentService.Launcher
             // Before starting agent, prepare pipe to receive shutdown messages
             pipeServer.AddShutdownPipe(sessionId);
 
-            var agent = this.applicationLoader.StartProcessInSession((uint)sessionId, pathsHelper.AgentExecutablePath(), "");
-            if (!agent)
+            var agentStarted = this.applicationLoader.StartProcessInSession((uint)sessionId, pathsHelper.AgentExecutablePath(), "");
+            if (!agentStarted)
             {
                 this.logger.LogError("Error, service did not succeed to launch agent in session {Id}", sessionId);
                 // A failed launch still leaves the pipe listening, so it is closed here. The pipe

@@ -90,7 +90,7 @@ public class CspRestorator : ICspRestorator
 
   private bool RestorePersonalisationCSP(string imagePathKey, string imageStatusKey)
   {
-    bool succeded = true;
+    bool succeeded = true;
     try
     {
       string backupFilePath = this.pathsHelper.CspBackupFilePath();
@@ -99,7 +99,7 @@ public class CspRestorator : ICspRestorator
       if (!this.fileHelper.FileExists(backupFilePath))
       {
         logger.LogInformation("No CSP backup file found. No CSP restoration will be done");
-        return succeded;
+        return succeeded;
       }
 
       // Opened from the 64-bit registry view, so a 32-bit process writes to the real key and not
@@ -112,39 +112,39 @@ public class CspRestorator : ICspRestorator
       // The INI section name is the full HKEY_LOCAL_MACHINE path. The subkey opened above is the
       // same key without the hive prefix.
       var section = PERSONALISATION_CSP_KEY;
-      var keyName = new Dictionary<string, RegistryValueKind>
+      var valueKinds = new Dictionary<string, RegistryValueKind>
         {
           { imagePathKey, RegistryValueKind.String },
           { imageStatusKey, RegistryValueKind.DWord },
         };
-      foreach (var s in keyName.Keys)
+      foreach (var valueName in valueKinds.Keys)
       {
-        var value = iniConfig.GetSection(section)?.GetValue<string>(s);
+        var value = iniConfig.GetSection(section)?.GetValue<string>(valueName);
         if (value != null)
         {
           // When the backup value is NULL, the registry value is deleted; a value that is
           // already absent counts as deleted.
           if ("NULL".Equals(value.ToUpper(), StringComparison.OrdinalIgnoreCase))
           {
-            openBaseKey.DeleteValue(s, false);
+            openBaseKey.DeleteValue(valueName, false);
           }
           else
           {
             // The status values are written as DWord from a string, and SetValue has to convert
             // that string into a number. A string that is not numeric throws and counts as
             // failure.
-            openBaseKey.SetValue(s, value, keyName[s]);
+            openBaseKey.SetValue(valueName, value, valueKinds[valueName]);
           }
-          logger.LogInformation("CSP personalisation {key} value restored", s);
+          logger.LogInformation("CSP personalisation {key} value restored", valueName);
         }
       }
     }
     catch (Exception e)
     {
       logger.LogWarning(e, "Problem encountered during CSP personalisation restoration");
-      succeded = false;
+      succeeded = false;
     }
-    return succeded;
+    return succeeded;
   }
 
   private RegistryKey GetPersonalisationCSPKey()
