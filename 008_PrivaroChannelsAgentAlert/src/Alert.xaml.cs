@@ -52,7 +52,7 @@ namespace Privaro.Channels.Agent.Alert
         public Alert(AlertMessage alert)
         {
             InitializeComponent();
-            AlertWindows.Icon = SetIcon(alert.Logo);
+            AlertWindows.Icon = GetIcon(alert.Logo);
 
             delayCountdown = alert.ClosingDelay;
             link           = alert.Link;
@@ -90,7 +90,7 @@ namespace Privaro.Channels.Agent.Alert
                 DisplayImage(alert.Image);
             }
 
-            Logo.Source = SetLogo(alert.Logo);
+            Logo.Source = GetLogo(alert.Logo);
             CloseIcon.Source = GetBitmapImage(RESOURCES_PATH + "check-white.png", UriKind.Absolute);
 
             // BrushConverter throws on an unparsable BorderColor, which fails construction.
@@ -148,7 +148,7 @@ namespace Privaro.Channels.Agent.Alert
             // Sizes the first open Alert to half the primary screen, plus 80 for header and
             // footer; on a 1080-high screen that is 620.
             var current = Application.Current.Windows.OfType<Alert>().FirstOrDefault();
-            current.Height = SystemParameters.PrimaryScreenHeight * 0.50 + 80;
+            current.Height = SystemParameters.PrimaryScreenHeight * 0.50 + HEADER_HEIGHT + FOOTER_HEIGHT;
             current.Width = SystemParameters.PrimaryScreenWidth * 0.50;
             var textBlock = new TextBlock { TextWrapping = TextWrapping.Wrap };
             
@@ -189,7 +189,7 @@ namespace Privaro.Channels.Agent.Alert
         /// </summary>
         private Run GetRunBlock(AlertMessageText text)
         {
-            var flowDocument = new Run
+            var run = new Run
             {
                 FontSize = GetFontSize(text.Style.Size),
                 TextDecorations = new()
@@ -197,30 +197,30 @@ namespace Privaro.Channels.Agent.Alert
 
             if (text.Style.Underline)
             {
-                flowDocument.TextDecorations.Add(TextDecorations.Underline);
+                run.TextDecorations.Add(TextDecorations.Underline);
             }
 
             if (text.Style.Strike)
             {
-                flowDocument.TextDecorations.Add(TextDecorations.Strikethrough);
+                run.TextDecorations.Add(TextDecorations.Strikethrough);
             }
 
             if (text.Style.Bold)
             {
-                flowDocument.FontWeight = FontWeights.Bold;
+                run.FontWeight = FontWeights.Bold;
             }
 
             if (text.Style.Italic)
             {
-                flowDocument.FontStyle = FontStyles.Italic;
+                run.FontStyle = FontStyles.Italic;
             }
             
-            flowDocument.Foreground = new BrushConverter().ConvertFrom(text.Style.Color ?? DEFAULT_COLOR) as SolidColorBrush;
-            flowDocument.Background = new BrushConverter().ConvertFrom(text.Style.Background ?? DEFAULT_BACKGROUND_COLOR) as SolidColorBrush;
-            flowDocument.FontFamily = new FontFamily(text.Style?.Font ?? DEFAULT_FONT_FAMILY);
-            flowDocument.Text = text.Value;
+            run.Foreground = new BrushConverter().ConvertFrom(text.Style.Color ?? DEFAULT_COLOR) as SolidColorBrush;
+            run.Background = new BrushConverter().ConvertFrom(text.Style.Background ?? DEFAULT_BACKGROUND_COLOR) as SolidColorBrush;
+            run.FontFamily = new FontFamily(text.Style?.Font ?? DEFAULT_FONT_FAMILY);
+            run.Text = text.Value;
 
-            return flowDocument;
+            return run;
         }
 
         /// <summary>
@@ -229,35 +229,35 @@ namespace Privaro.Channels.Agent.Alert
         /// </summary>
         private Hyperlink GetHyperlink(AlertMessageText text)
         {
-            var flowDocument = new Hyperlink();
-            flowDocument.RequestNavigate += (send, e)=>{OpenUri(text.Style.Link);};
+            var hyperlink = new Hyperlink();
+            hyperlink.RequestNavigate += (sender, e)=>{OpenUri(text.Style.Link);};
             // new Uri throws on a relative or malformed link, unlike the TryCreate check in
             // OpenUri.
-            flowDocument.NavigateUri = new Uri(text.Style.Link); 
-            flowDocument.Inlines.Add(text.Value);
-            flowDocument.FontSize = GetFontSize(text.Style.Size);
-            flowDocument.FontFamily = new FontFamily(text.Style?.Font ?? DEFAULT_FONT_FAMILY);
-            flowDocument.TextDecorations = new();
-            flowDocument.TextDecorations.Add(TextDecorations.Underline);
+            hyperlink.NavigateUri = new Uri(text.Style.Link); 
+            hyperlink.Inlines.Add(text.Value);
+            hyperlink.FontSize = GetFontSize(text.Style.Size);
+            hyperlink.FontFamily = new FontFamily(text.Style?.Font ?? DEFAULT_FONT_FAMILY);
+            hyperlink.TextDecorations = new();
+            hyperlink.TextDecorations.Add(TextDecorations.Underline);
             if (text.Style.Strike)
             {
-                flowDocument.TextDecorations.Add(TextDecorations.Strikethrough);
+                hyperlink.TextDecorations.Add(TextDecorations.Strikethrough);
             }
 
             if (text.Style.Bold)
             {
-                flowDocument.FontWeight = FontWeights.Bold;
+                hyperlink.FontWeight = FontWeights.Bold;
             }
 
             if (text.Style.Italic)
             {
-                flowDocument.FontStyle = FontStyles.Italic;
+                hyperlink.FontStyle = FontStyles.Italic;
             }
 
-            flowDocument.Foreground = new BrushConverter().ConvertFrom(text.Style.Color ?? DEFAULT_HYPERLINK_COLOR) as SolidColorBrush;
-            flowDocument.Background = new BrushConverter().ConvertFrom(text.Style.Background ?? DEFAULT_BACKGROUND_COLOR) as SolidColorBrush;
+            hyperlink.Foreground = new BrushConverter().ConvertFrom(text.Style.Color ?? DEFAULT_HYPERLINK_COLOR) as SolidColorBrush;
+            hyperlink.Background = new BrushConverter().ConvertFrom(text.Style.Background ?? DEFAULT_BACKGROUND_COLOR) as SolidColorBrush;
 
-            return flowDocument;
+            return hyperlink;
         }
 
         private double GetFontSize(string size)
@@ -357,7 +357,7 @@ namespace Privaro.Channels.Agent.Alert
             }
         }
 
-        private BitmapImage SetLogo(byte[] logo) 
+        private BitmapImage GetLogo(byte[] logo) 
         {
             if (logo != null)
             {
@@ -367,7 +367,7 @@ namespace Privaro.Channels.Agent.Alert
             return GetBitmapImage(RESOURCES_PATH + "logo.png", UriKind.Absolute);
         }
 
-        private BitmapImage SetIcon(byte[] logo)
+        private BitmapImage GetIcon(byte[] logo)
         {
             if (logo != null)
             {
@@ -420,7 +420,7 @@ namespace Privaro.Channels.Agent.Alert
                 {
                     var image = System.Drawing.Image.FromStream(new MemoryStream(bytes));
                     size = ResizeKeepAspect(image.Size, SystemParameters.PrimaryScreenWidth * 0.50, SystemParameters.PrimaryScreenHeight * 0.50);
-                    current.Height = size.Height + 80;
+                    current.Height = size.Height + HEADER_HEIGHT + FOOTER_HEIGHT;
                     current.Width = size.Width;
                     image.Dispose();
                 }
@@ -443,11 +443,11 @@ namespace Privaro.Channels.Agent.Alert
             maxHeight = Math.Min(maxHeight, src.Height);
 
             // Decimal division keeps the ratio exact; a zero source dimension would throw here.
-            var rnd = Math.Min((decimal)maxWidth / src.Width, (decimal)maxHeight / src.Height);
+            var ratio = Math.Min((decimal)maxWidth / src.Width, (decimal)maxHeight / src.Height);
             return new Size
             {
-                Width = decimal.ToDouble((decimal)src.Width * rnd),
-                Height = decimal.ToDouble((decimal)src.Height * rnd), 
+                Width = decimal.ToDouble((decimal)src.Width * ratio),
+                Height = decimal.ToDouble((decimal)src.Height * ratio), 
             };
         }
     }
