@@ -67,7 +67,7 @@ namespace Privaro.Channels.Agent.Alerts.Core
             }
 
             // Set the logo.
-            Logo.Source = SetLogo(alert.Logo);
+            Logo.Source = GetLogo(alert.Logo);
 
             // Set the header border.
             Header.BackgroundColor = ColorConverters.FromHex(alert.BorderColor);
@@ -351,7 +351,7 @@ namespace Privaro.Channels.Agent.Alerts.Core
             var link = new HyperlinkLabel();
             var gesture = new TapGestureRecognizer();
             // The link is read when tapped, not when the label is built.
-            gesture.Tapped += (send, e) => OpenUri(text.Style.Link);
+            gesture.Tapped += (sender, e) => OpenUri(text.Style.Link);
             link.GestureRecognizers.Add(gesture);
             SetDefaultHyperlinkStyle(text);
             StyleElement(link, text);
@@ -374,8 +374,7 @@ namespace Privaro.Channels.Agent.Alerts.Core
                 var size = converter?.FitToImage(imageData);
 
                 // Each load gets a stream of its own.
-                var img = ImageSource.FromStream(() => new MemoryStream(imageData));
-                ConvertedImage.Source = img;
+                ConvertedImage.Source = ImageSource.FromStream(() => new MemoryStream(imageData));
                 // Without a fit service the image keeps its default height.
                 if (size != null)
                 {
@@ -396,7 +395,7 @@ namespace Privaro.Channels.Agent.Alerts.Core
         /// Each call to the factory opens a new stream over the bytes. Without a logo, the embedded
         /// logo.png is used.
         /// </summary>
-        private ImageSource SetLogo(byte[] logo)
+        private ImageSource GetLogo(byte[] logo)
         {
             if (logo != null)
             {

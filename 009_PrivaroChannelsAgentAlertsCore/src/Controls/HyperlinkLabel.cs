@@ -8,21 +8,17 @@ namespace Privaro.Channels.Agent.Alerts.Core.Controls
     /// </summary>
     public class HyperlinkLabel : Label
     {
-        /// <summary>
-        /// The bindable property is registered under the name "Uri" while the field is called
-        /// UrlProperty; bindings must use "Uri".
-        /// </summary>
-        public static readonly BindableProperty UrlProperty = BindableProperty.Create(propertyName: "Uri", returnType: typeof(string), declaringType: typeof(HyperlinkLabel), defaultValue: default(string));
+        public static readonly BindableProperty UriProperty = BindableProperty.Create(propertyName: "Uri", returnType: typeof(string), declaringType: typeof(HyperlinkLabel), defaultValue: default(string));
 
         public string Uri
         {
             get
             {
-                return (string)GetValue(UrlProperty);
+                return (string)GetValue(UriProperty);
             }
             set
             {
-                SetValue(UrlProperty, value);
+                SetValue(UriProperty, value);
             }
         }
 
