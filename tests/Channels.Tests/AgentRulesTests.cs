@@ -77,12 +77,12 @@ public class AgentRulesTests
         using var agent = new AgentHost("http://127.0.0.1:9");
         var factory = agent.Get<IOperationFactory>();
 
-        Assert.IsType<NotificationOperation>(factory.GetOperations(MessageType.NOTIFICATION));
-        Assert.IsType<AlertOperation>(factory.GetOperations(MessageType.ALERT));
-        Assert.IsType<WallpaperOperation>(factory.GetOperations(MessageType.WALLPAPER));
-        Assert.IsType<LockscreenOperation>(factory.GetOperations(MessageType.LOCKSCREEN));
-        Assert.IsType<CriteriaScriptOperation>(factory.GetOperations(MessageType.CRITERIASCRIPT));
-        Assert.IsType<ConnectionIdOperation>(factory.GetOperations(MessageType.CONNECTIONID));
-        Assert.Null(factory.GetOperations(MessageType.PING));
+        Assert.IsType<NotificationOperation>(factory.GetOperation(MessageType.NOTIFICATION));
+        Assert.IsType<AlertOperation>(factory.GetOperation(MessageType.ALERT));
+        Assert.IsType<WallpaperOperation>(factory.GetOperation(MessageType.WALLPAPER));
+        Assert.IsType<LockscreenOperation>(factory.GetOperation(MessageType.LOCKSCREEN));
+        Assert.IsType<CriteriaScriptOperation>(factory.GetOperation(MessageType.CRITERIASCRIPT));
+        Assert.IsType<ConnectionIdOperation>(factory.GetOperation(MessageType.CONNECTIONID));
+        Assert.Null(factory.GetOperation(MessageType.PING));
     }
 }

@@ -33,8 +33,8 @@ namespace Privaro.Channels.Agent.Helpers
             {
                 string url = ressourceHelper.GetUrlFromMessage(message);
 
-                var uri = pathsHelper.GetFileNameFromUri(url, "alert.xml");
-                string xmlPath = await requestHelper.TryDownloadAsync(url, uri, "application/xml");
+                var fileName = pathsHelper.GetFileNameFromUri(url, "alert.xml");
+                string xmlPath = await requestHelper.TryDownloadAsync(url, fileName, "application/xml");
 
                 if (!System.IO.File.Exists(xmlPath))
                 {

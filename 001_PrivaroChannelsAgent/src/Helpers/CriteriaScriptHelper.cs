@@ -210,14 +210,14 @@ namespace Privaro.Channels.Agent.Helpers
                 string criteriaValuesJsonPath = GetCriteriaValuesJsonPath();
                 if (!File.Exists(criteriaValuesJsonPath))
                 {
-                    using (FileStream _ = File.Create(criteriaValuesJsonPath))
+                    using (FileStream stream = File.Create(criteriaValuesJsonPath))
                     {
-                        _.Close();
+                        stream.Close();
                     }
                 }
 
                 var criteriaValuesJsonFileContent = File.ReadAllText(criteriaValuesJsonPath);
-                criteriaValuesFromCache = (Dictionary<int, List<string>>?)JsonConvert.DeserializeObject(criteriaValuesJsonFileContent, typeof(Dictionary<int, List<string>>));
+                criteriaValuesFromCache = JsonConvert.DeserializeObject<Dictionary<int, List<string>>>(criteriaValuesJsonFileContent);
             }
             catch (Exception e)
             {
@@ -274,7 +274,7 @@ namespace Privaro.Channels.Agent.Helpers
         /// <returns>the json path</returns>
         private string GetCriteriaValuesJsonPath()
         {
-            var cacheFolderPath = Path.Combine(pathsHelper.CacheFolderPath());
+            var cacheFolderPath = pathsHelper.CacheFolderPath();
             if (!Directory.Exists(cacheFolderPath))
             {
                 Directory.CreateDirectory(cacheFolderPath);

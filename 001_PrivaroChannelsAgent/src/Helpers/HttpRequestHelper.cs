@@ -84,9 +84,8 @@ namespace Privaro.Channels.Agent.Helpers
 
         public async Task<HttpResponseMessage?> PostAckAsync(IMessage message, string ackUrl)
         {
-            var sc = new StringContent(JsonConvert.SerializeObject(message), Encoding.UTF8, "application/json");
-            HttpResponseMessage? response = await PostAsync(ackUrl, sc);
-            return response;
+            var content = new StringContent(JsonConvert.SerializeObject(message), Encoding.UTF8, "application/json");
+            return await PostAsync(ackUrl, content);
         }
 
         public async Task<string> TryDownloadAsync(string fileUri, string fileName, string acceptHeader)
@@ -125,7 +124,7 @@ namespace Privaro.Channels.Agent.Helpers
             catch (Exception e)
             {
                 logger.LogError(e.Message);
-                // Only a failed download gets here with the file on disk: it is partial, so it goes
+                // Only a failed download gets here with the file on disk: it is partial, so it is deleted
                 if (fileSystem.File.Exists(filePath))
                 {
                     fileSystem.File.Delete(filePath);

@@ -99,9 +99,7 @@ namespace Privaro.Channels.Agent.Helpers
         private async Task<System.Net.Http.HttpResponseMessage> PostDeliveryAckAsync(IMessage message)
         {
             var url = ressourceHelper.GetAckNotificationsMessagesUrl();
-            var result = await httpRequestHelper.PostAckAsync(message, url);
-
-            return result;
+            return await httpRequestHelper.PostAckAsync(message, url);
         }
 
         /// <summary>
@@ -164,23 +162,23 @@ namespace Privaro.Channels.Agent.Helpers
             {
                 var stringLoader = new System.Resources.ResourceManager("Privaro.Channels.Agent.Resources.Notification", typeof(Program).Assembly);
                 IXmlNode toast = toasts.Item(0);
-                IXmlNode action = document.CreateElement("actions");
+                IXmlNode actions = document.CreateElement("actions");
 
                 XmlElement ackAction = document.CreateElement("action");
-                string baseKey = stringLoader.GetString("Action_Ack", System.Globalization.CultureInfo.CurrentCulture);
+                string actionContent = stringLoader.GetString("Action_Ack", System.Globalization.CultureInfo.CurrentCulture);
                 // A template with a url shows "see more" instead of "acknowledge"; both pass the
                 // same launch arguments.
                 if (hasUrl)
                 {
-                    baseKey = stringLoader.GetString("Action_SeeMore", System.Globalization.CultureInfo.CurrentCulture);
+                    actionContent = stringLoader.GetString("Action_SeeMore", System.Globalization.CultureInfo.CurrentCulture);
                 }
 
-                ackAction.SetAttribute("content", baseKey);
+                ackAction.SetAttribute("content", actionContent);
                 ackAction.SetAttribute("arguments", launch);
                 ackAction.SetAttribute("launch", launch);
 
-                action.AppendChild(ackAction);
-                toast.AppendChild(action);
+                actions.AppendChild(ackAction);
+                toast.AppendChild(actions);
             }
             if (isInError)
             {

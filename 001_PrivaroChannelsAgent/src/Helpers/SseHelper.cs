@@ -3,6 +3,7 @@ using Microsoft.IdentityModel.Tokens;
 using System.IdentityModel.Tokens.Jwt;
 using Privaro.Channels.Agent.Core.Models;
 using Privaro.Channels.Agent.Core.Settings;
+using Privaro.Channels.Agent.Enums;
 using System.Net.Http.Headers;
 using System.Security.Claims;
 using Privaro.Channels.Agent.Jwt;
@@ -111,11 +112,11 @@ namespace Privaro.Channels.Agent.Helpers
                 Subject = new ClaimsIdentity(
                     new Claim[]
                     {
-                         new Claim("company_identifier", userSettings.CompanyIdentifier),
-                         new Claim("domain_name", userSettings.DomainName),
-                         new Claim("version", userSettings.Version),
-                         new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", userSettings.UserName),
-                         new Claim("timezone", userSettings.TimeZone)
+                         new Claim(CustomClaimType.CompanyIdentifier, userSettings.CompanyIdentifier),
+                         new Claim(CustomClaimType.DomainName, userSettings.DomainName),
+                         new Claim(CustomClaimType.Version, userSettings.Version),
+                         new Claim(ClaimTypes.Name, userSettings.UserName),
+                         new Claim(CustomClaimType.TimeZone, userSettings.TimeZone)
                     }),
                 SigningCredentials = signingTool.GetCredentials(secretKey),             
                 IssuedAt = timeProvider.UtcNow,
@@ -126,7 +127,7 @@ namespace Privaro.Channels.Agent.Helpers
             // still added.
             if (userSettings.UserPrincipalName != null)
             {
-                Claim upnClaim = new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn", userSettings.UserPrincipalName);
+                Claim upnClaim = new Claim(ClaimTypes.Upn, userSettings.UserPrincipalName);
                 tokenDescriptor.Subject.AddClaim(upnClaim);
             }
 

@@ -67,15 +67,15 @@ namespace Privaro.Channels.Agent.Helpers
         public void SetWallpaper(string filePath)
         {
 #pragma warning disable IL3000 // Avoid accessing Assembly file path when publishing as a single file
-            IDesktopWallpaper w = (IDesktopWallpaper) new DesktopWallpaperClass();
+            IDesktopWallpaper desktopWallpaper = (IDesktopWallpaper) new DesktopWallpaperClass();
 #pragma warning restore IL3000 // Avoid accessing Assembly file path when publishing as a single file
 
 
-            for (uint i = 0; i < w.GetMonitorDevicePathCount(); i++)
+            for (uint i = 0; i < desktopWallpaper.GetMonitorDevicePathCount(); i++)
             {
-                string monitorId = w.GetMonitorDevicePathAt(i);
+                string monitorId = desktopWallpaper.GetMonitorDevicePathAt(i);
                 // SetPosition has no monitor argument and is called again for each monitor.
-                w.SetPosition(DesktopWallpaperPosition.Fit);
+                desktopWallpaper.SetPosition(DesktopWallpaperPosition.Fit);
 
                 bool isWallpaperChanged = false;
                 DateTime startTime = DateTime.UtcNow;
@@ -93,7 +93,7 @@ namespace Privaro.Channels.Agent.Helpers
                             "Changing the Wallpaper, file path = {WallpaperImageFile}, Monitor ={MonitorId} ",
                             filePath,
                             monitorId);
-                        w.SetWallpaper(monitorId, filePath);
+                        desktopWallpaper.SetWallpaper(monitorId, filePath);
                         isWallpaperChanged = true;
                         logger.LogDebug(
                             "Wallpaper changed successfully, file path = {WallpaperImageFile}, Monitor ={MonitorId} ",
@@ -119,12 +119,12 @@ namespace Privaro.Channels.Agent.Helpers
         public string GetCurrentWallpaperPath()
         {
 #pragma warning disable IL3000 // Avoid accessing Assembly file path when publishing as a single file
-            IDesktopWallpaper w = (IDesktopWallpaper)new DesktopWallpaperClass();
+            IDesktopWallpaper desktopWallpaper = (IDesktopWallpaper)new DesktopWallpaperClass();
 #pragma warning restore IL3000 // Avoid accessing Assembly file path when publishing as a single file
 
-            string monitorId = w.GetMonitorDevicePathAt(0);
+            string monitorId = desktopWallpaper.GetMonitorDevicePathAt(0);
 
-            return w.GetWallpaper(monitorId);
+            return desktopWallpaper.GetWallpaper(monitorId);
         }
     }
 }

@@ -22,8 +22,7 @@ namespace Privaro.Channels.Agent.Jwt
         public SigningCredentials GetCredentials(string secretKey)
         {
             var key = new SymmetricSecurityKey(securityHelper.DecryptSecretKey(System.Text.Encoding.ASCII.GetBytes(secretKey)));
-            var cred = new SigningCredentials(key, SecurityAlgorithms.HmacSha256Signature);
-            return cred;
+            return new SigningCredentials(key, SecurityAlgorithms.HmacSha256Signature);
         }
     }
 }

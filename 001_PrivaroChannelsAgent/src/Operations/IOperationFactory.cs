@@ -7,6 +7,6 @@ namespace Privaro.Channels.Agent.Operations
         /// <summary>
         /// Returns the operation registered for the given message type.
         /// </summary>
-        IOperation GetOperations(MessageType messageType);
+        IOperation GetOperation(MessageType messageType);
     }
 }

@@ -20,7 +20,7 @@ namespace Privaro.Channels.Agent.Operations
         /// Returns null for types that have no operation; despite the non-nullable return type,
         /// callers must check for it.
         /// </summary>
-        public IOperation GetOperations(MessageType messageType)
+        public IOperation GetOperation(MessageType messageType)
         {
             IOperation? operation = null;
             switch (messageType)

@@ -230,7 +230,7 @@ namespace Privaro.Channels.Agent.SSE
                     if (!String.IsNullOrEmpty(e.Message.Data))
                     {   
                         var message = messageHelper.Deserialize(e.Message.Data, SSE.ConnectionInfo.ConnectionId);
-                        IOperation? operation = operationFactory.GetOperations(message.MessageType);
+                        IOperation? operation = operationFactory.GetOperation(message.MessageType);
                         if (operation != null)
                         {
                             // Exceptions from an operation, including its missing connection info

@@ -82,12 +82,12 @@ namespace Privaro.Channels.Agent.Middleware
             if (response == null || !response.IsSuccessStatusCode)
             {
                 // If failed, save log entry to file
-                await SavesLogInFile(logEntries[0]);
+                await SaveLogInFile(logEntries[0]);
             }
         }
 
 
-        private async Task SavesLogInFile(AgentLog logEntry)
+        private async Task SaveLogInFile(AgentLog logEntry)
         {
             var logDirectory = pathsHelper.SaveLogsFolderPath();
             if (!fileSystem.Directory.Exists(logDirectory))
