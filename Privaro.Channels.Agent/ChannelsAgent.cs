@@ -114,7 +114,7 @@ public class ChannelsAgent
     {
         // Stores the same session id that ConnectAsync checks; a value of zero or less means no
         // connection is attempted.
-        userSettings.SessionId = Convert.ToInt32(session.GetActiveSessionId());
+        userSettings.SessionId = session.GetActiveSessionId();
         // Domain and user names are lower-cased so later comparisons do not depend on case; these
         // two calls are not null-guarded, unlike the principal name.
         userSettings.DomainName = session.GetDomainName().ToLower();
