@@ -185,9 +185,7 @@ namespace Privaro.Channels.Agent.Core.Helpers
             // value is missing; both give an empty install path, and Combine then gives the
             // relative path "Alert\ChannelsAgentAlert.exe".
             var installPath = (string)Registry.GetValue(CHANNELS_AGENT_KEY, "InstallPath", string.Empty) ?? string.Empty;
-            var alertPath = fileSystem.Path.Combine(installPath, "Alert", "ChannelsAgentAlert.exe");
-
-            return alertPath;
+            return fileSystem.Path.Combine(installPath, "Alert", "ChannelsAgentAlert.exe");
         }
 
         public bool AppSettingsFileExists()
