@@ -170,7 +170,8 @@ internal sealed class StandInServer : IDisposable
     public IEnumerable<JsonElement> Recorded(string pathPart) =>
         Requests.Select(r => JsonDocument.Parse(r).RootElement).Where(r => r.GetProperty("Path").GetString().Contains(pathPart));
 
-    public string[] Requests => File.Exists(Path.Combine(Content, "requests.log")) ? File.ReadAllLines(Path.Combine(Content, "requests.log")) : Array.Empty<string>();
+    // Only whole lines: the server may be appending one while the log is read.
+    public string[] Requests => File.Exists(Path.Combine(Content, "requests.log")) ? File.ReadAllText(Path.Combine(Content, "requests.log")).Split(Environment.NewLine).SkipLast(1).ToArray() : Array.Empty<string>();
 
     public void Send(string message)
     {
